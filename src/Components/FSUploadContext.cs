@@ -1,0 +1,3 @@
+namespace MIVEMEX.Core.Files;
+
+public sealed record FSUploadContext(IFSFileStorage Storage, string BasePath);

@@ -1,0 +1,3 @@
+namespace MIVEMEX.Core.Components;
+
+public sealed record FSDependencyValidationResult(bool Ok, IReadOnlyList<string> Missing);

@@ -1,0 +1,3 @@
+namespace MIVEMEX.Core.Components;
+
+public class FSSelectBox : FSComboBox;

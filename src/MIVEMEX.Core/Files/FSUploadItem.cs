@@ -1,0 +1,3 @@
+namespace MIVEMEX.Core.Files;
+
+public enum FSUploadPhase { Reading, Saving, Completed, Failed }
