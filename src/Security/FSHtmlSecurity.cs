@@ -200,7 +200,7 @@ public static partial class FSHtmlSecurity
         {
             return allowImageData;
         }
-        if (Uri.TryCreate(compact, UriKind.Absolute, out Uri? uri))
+        if (!compact.StartsWith('/') && Uri.TryCreate(compact, UriKind.Absolute, out Uri? uri))
         {
             return uri.Scheme is "http" or "https" ||
                    (attr == "href" && uri.Scheme is "mailto" or "tel");
@@ -246,7 +246,7 @@ public static partial class FSHtmlSecurity
         if (local.Length == 0 || local.IndexOfAny(['\r', '\n', '\0']) >= 0
             || local.StartsWith("//", StringComparison.Ordinal)
             || local.StartsWith(@"\", StringComparison.Ordinal)) { return null; }
-        if (Uri.TryCreate(local, UriKind.Absolute, out Uri? absolute))
+        if (!local.StartsWith('/') && Uri.TryCreate(local, UriKind.Absolute, out Uri? absolute))
         {
             return allowExternal && absolute.Scheme is "http" or "https"
                 ? absolute.AbsoluteUri : null;

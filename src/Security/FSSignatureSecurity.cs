@@ -30,7 +30,7 @@ public static class FSSignatureSecurity
         if (input.IndexOfAny(['\r', '\n', '\0']) >= 0) { return null; }
         if (input.StartsWith("//", StringComparison.Ordinal)
             || input.StartsWith(@"\", StringComparison.Ordinal)) { return null; }
-        if (Uri.TryCreate(input, UriKind.Absolute, out Uri? external))
+        if (!input.StartsWith('/') && Uri.TryCreate(input, UriKind.Absolute, out Uri? external))
         {
             return allowExternalImage && external.Scheme is "http" or "https"
                 ? external.AbsoluteUri : null;

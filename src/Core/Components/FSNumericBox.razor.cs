@@ -4,10 +4,8 @@ using System.Globalization;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
-using MIVEMEX.Core.Entities;
 using MIVEMEX.Core.Forms;
 using MIVEMEX.Core.Localization;
-using MIVEMEX.Core.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 

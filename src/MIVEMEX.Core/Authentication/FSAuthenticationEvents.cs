@@ -25,7 +25,7 @@ public static class FSAuthenticationEvents
         string? target = store.Complete(id, scheme, context.Request.Cookies[CookieName(id)], result);
         return target is null ? null : ResultUrl(target, id);
     }
-    internal static string ResultUrl(string target, string? id)
+    internal static string ResultUrl(string target, string? id = null)
     {
         int fragment = target.IndexOf('#');
         string suffix = fragment < 0 ? "" : target[fragment..];

@@ -46,7 +46,7 @@ public abstract class FSComponentBase : ComponentBase
         return (css + " mb-1").Trim();
     }
 
-    protected string ResolveComponentToken(int configuredId)
+    protected string ResolveComponentToken(int configuredId = 0)
     {
         return configuredId > 0
             ? configuredId.ToString(System.Globalization.CultureInfo.InvariantCulture)

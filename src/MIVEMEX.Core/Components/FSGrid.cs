@@ -1,7 +1,4 @@
-using MIVEMEX.Core.Abstractions;
-using MIVEMEX.Core.Configuration;
 using MIVEMEX.Core.Grid;
-using MIVEMEX.Core.Json;
 using MIVEMEX.Core.Localization;
 using MIVEMEX.Core.Models;
 using Microsoft.AspNetCore.Components;

@@ -161,7 +161,7 @@ public static class FSWizardModels
         };
         return keys.Select((key, index) => new FSWizardStepDefinition(
             localizer.Get($"wizard.template.{key}", titles[key]), conteudos[index], Icon: icons[key],
-            CanProceed: index < keys.Length - 1)).ToArray();
+            Validate: index < keys.Length - 1)).ToArray();
     }
 
     public static IReadOnlyList<FSWizardStepDefinition> Criar(

@@ -1,9 +1,7 @@
 using System.ComponentModel;
 using System.Text;
 using System.Text.RegularExpressions;
-using MIVEMEX.Core.Configuration;
 using MIVEMEX.Core.Localization;
-using MIVEMEX.Core.Services;
 using QRCoder;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;

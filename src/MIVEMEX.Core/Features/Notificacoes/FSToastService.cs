@@ -29,7 +29,7 @@ public sealed class FSToastService : IFSToastService
     {
         "success" or "sucesso" => "success",
         "danger" or "error" or "erro" => "danger",
-        "warning" or "alerta" => "warning",
+        "warning" or "alerta" or "aviso" => "warning",
         _ => "info"
     };
 }

@@ -8,7 +8,7 @@ public static class FSUrlSecurity
             return null;
 
         var path = value.Replace('\\', '/');
-        if (path.StartsWith("//", StringComparison.Ordinal) || Uri.TryCreate(path, UriKind.Absolute, out _)) return null;
+        if (path.StartsWith("//", StringComparison.Ordinal) || (!path.StartsWith('/') && Uri.TryCreate(path, UriKind.Absolute, out _))) return null;
 
         var segments = path.Split('/', StringSplitOptions.RemoveEmptyEntries)
             .Where(segment => segment is not "." and not "..").Select(Uri.EscapeDataString).ToArray();
