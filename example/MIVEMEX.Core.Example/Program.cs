@@ -5,6 +5,7 @@ using MIVEMEX.Core.Authentication;
 using MIVEMEX.Core.Example.Components;
 using MIVEMEX.Core.Example.Stubs;
 using MIVEMEX.Core.Files;
+using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.Extensions.FileProviders;
 
@@ -56,7 +57,6 @@ app.UseAntiforgery();
 app.MapStaticAssets();
 app.MapRazorComponents<App>().AddInteractiveServerRenderMode();
 app.MapMIVEMEXAuthenticationEndpoints();
-app.MapMIVEMEXFileEndpoints();
 app.MapOAuthStandIn("/_stub/oauth");
 
 app.Run();

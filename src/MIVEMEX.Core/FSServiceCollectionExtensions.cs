@@ -23,9 +23,6 @@ public static class FSServiceCollectionExtensions
         services.TryAddSingleton(TimeProvider.System);
         services.AddSingleton<FSLoginResultStore>();
         services.TryAddEnumerable(ServiceDescriptor.Singleton<IPostConfigureOptions<OAuthOptions>, FSOAuthResultPostConfigure>());
-        services.AddSingleton<FSLocalFileStorage>();
-        services.AddSingleton<IFSFileStorage>(provider => provider.GetRequiredService<FSLocalFileStorage>());
-        services.AddSingleton<IFSFileManagerStorage>(provider => provider.GetRequiredService<FSLocalFileStorage>());
         services.AddSingleton<IFSFileManagerAuthorizer, FSAllowFileManagerAuthorizer>();
         return services;
     }
