@@ -5,6 +5,44 @@ namespace MIVEMEX.Core.Files;
 
 public static class FSUploadValidator
 {
+    /// <summary>True when the content starts as a genuine file of the extension; the stream is left at position 0.</summary>
+    public static bool HasValidSignature(Stream stream, string extension)
+    {
+        ArgumentNullException.ThrowIfNull(stream);
+        if (!stream.CanSeek || !stream.CanRead) return false;
+        extension = FSUploadSecurity.NormalizeExtension(extension);
+        var buffer = new byte[16];
+        stream.Position = 0;
+        var count = stream.ReadAtLeast(buffer, buffer.Length, throwOnEndOfStream: false);
+        try
+        {
+            return extension switch
+            {
+                ".pdf" => StartsWith(buffer, count, "%PDF-"u8),
+                ".png" => StartsWith(buffer, count, [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A]),
+                ".jpg" or ".jpeg" => StartsWith(buffer, count, [0xFF, 0xD8, 0xFF]),
+                ".gif" => StartsWith(buffer, count, "GIF87a"u8) || StartsWith(buffer, count, "GIF89a"u8),
+                ".webp" => StartsWith(buffer, count, "RIFF"u8) && StartsWith(buffer.AsSpan(8), count - 8, "WEBP"u8),
+                ".bmp" => StartsWith(buffer, count, "BM"u8),
+                ".docx" or ".xlsx" => StartsWith(buffer, count, [0x50, 0x4B, 0x03, 0x04]) && HasValidOpenXmlPackage(stream, extension),
+                ".doc" or ".xls" => StartsWith(buffer, count, [0xD0, 0xCF, 0x11, 0xE0, 0xA1, 0xB1, 0x1A, 0xE1]),
+                ".txt" or ".csv" => IsText(stream),
+                _ => false
+            };
+        }
+        finally { stream.Position = 0; }
+    }
+
+    private static bool IsText(Stream stream)
+    {
+        stream.Position = 0;
+        var buffer = new byte[81920];
+        int read;
+        while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
+            if (Array.IndexOf(buffer, (byte)0, 0, read) >= 0) return false;
+        return true;
+    }
+
     private static bool HasValidOpenXmlPackage(Stream stream, string extension)
     {
         var start = stream.Position;

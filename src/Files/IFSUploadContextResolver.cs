@@ -1,0 +1,6 @@
+namespace MIVEMEX.Core.Files;
+
+public interface IFSUploadContextResolver
+{
+    Task<FSUploadContext?> ResolveAsync(string context, CancellationToken cancellationToken = default);
+}
