@@ -261,6 +261,26 @@ public partial class FSGridUpload<TItem> : ComponentBase, IAsyncDisposable
         await ValueChanged.InvokeAsync(null);
     }
 
+    // Abre a pré-visualização (?preview=1) do arquivo; se ele sumiu do storage, sinaliza _missing.
+    private async Task PreviewAsync()
+    {
+        if (_file == null || _busy) return;
+        _previewUrl = null;
+        try
+        {
+            var scope = await ScopeAsync();
+            await using var stream = scope == null ? null : await scope.Storage.OpenReadAsync(_file.Id);
+            _missing = stream == null;
+            var url = _missing ? null : FSGridFileUpload.ResolveUrl(scope!.BasePath, _file.Id);
+            _previewUrl = url == null ? null : url + "?preview=1";
+        }
+        catch (Exception ex) when (ex is IOException or InvalidDataException or
+                                       UnauthorizedAccessException or ArgumentException or InvalidOperationException)
+        {
+            _missing = true;
+        }
+    }
+
     // Resolve o contexto de pasta de forma assíncrona
     // (Column.PastaUpload define a pasta; Column.UploadBasePath define a raiz).
     private async Task<FSUploadContext?> ScopeAsync()

@@ -543,7 +543,7 @@ public class FSUpload : FSComponentBase, IAsyncDisposable
         var baseUrl = FSUrlSecurity.ResolveLocalUrl(basePath);
         if (baseUrl is null) return "#";
         if (basePath.TrimStart().StartsWith('/')) baseUrl = "/" + baseUrl;
-        return FSUrlSecurity.ResolveLocalUrl(file.Id, baseUrl) ?? "#";
+        return FSUrlSecurity.ResolveLocalUrl(file.Id, baseUrl) is { } url ? url + "?preview=1" : "#";
     }
 
     private async Task DeleteAsync(FSStoredFile file)
