@@ -63,7 +63,7 @@ public partial class FSGrid<TItem>
             {
                 "PDF" => "application/pdf",
                 "XLS" or "XLSX" => "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet",
-                _ => "text/csv;charset=utf-16le",
+                _ => "text/csv;charset=utf-8",
             };
             await JS.InvokeVoidAsync(
                 "MIVEMEX_Core.download",
