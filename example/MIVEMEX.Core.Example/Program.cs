@@ -57,6 +57,7 @@ app.UseAntiforgery();
 app.MapStaticAssets();
 app.MapRazorComponents<App>().AddInteractiveServerRenderMode();
 app.MapMIVEMEXAuthenticationEndpoints();
+app.MapMIVEMEXFileEndpoints();
 app.MapOAuthStandIn("/_stub/oauth");
 
 app.Run();

@@ -2,6 +2,7 @@ using MIVEMEX.Core.Authentication;
 using MIVEMEX.Core.Files;
 using MIVEMEX.Core.Localization;
 using MIVEMEX.Core.Notifications;
+using MIVEMEX.Core.Security;
 using Microsoft.AspNetCore.Authentication.OAuth;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -23,6 +24,10 @@ public static class FSServiceCollectionExtensions
         services.TryAddSingleton(TimeProvider.System);
         services.AddSingleton<FSLoginResultStore>();
         services.TryAddEnumerable(ServiceDescriptor.Singleton<IPostConfigureOptions<OAuthOptions>, FSOAuthResultPostConfigure>());
+        services.AddSingleton<IFSHtmlSanitizer, FSHtmlSanitizer>();
+        services.AddSingleton<FSLocalFileStorage>();
+        services.AddSingleton<IFSFileStorage>(provider => provider.GetRequiredService<FSLocalFileStorage>());
+        services.AddSingleton<IFSFileManagerStorage>(provider => provider.GetRequiredService<FSLocalFileStorage>());
         services.AddSingleton<IFSFileManagerAuthorizer, FSAllowFileManagerAuthorizer>();
         return services;
     }
