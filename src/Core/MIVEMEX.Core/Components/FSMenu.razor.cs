@@ -317,7 +317,7 @@ public class FSMenu : FSComponentBase
         }
 
         var raw = value.Trim();
-        if (Uri.TryCreate(raw, UriKind.Absolute, out var absolute))
+        if (!raw.StartsWith('/') && Uri.TryCreate(raw, UriKind.Absolute, out var absolute))
         {
             raw = absolute.AbsolutePath;
         }

@@ -1,0 +1,119 @@
+using MIVEMEX.Core.Components;
+using MIVEMEX.Core.Models;
+using Microsoft.AspNetCore.Components;
+
+namespace MIVEMEX.Core.Tests;
+
+public class LayoutTests : HostContext
+{
+    [Fact]
+    public void QRCode_builds_the_wifi_payload_and_draws_it_locally()
+    {
+        var cut = Render<FSQRCode>(p => p.Add(x => x.ID_Componente, 4).Add(x => x.TipoConteudo, "wifi")
+            .Add(x => x.WifiSsid, "Casa").Add(x => x.WifiSenha, "a;b"));
+
+        Assert.Equal(@"WIFI:T:WPA;S:Casa;P:a\;b;;", cut.Find("textarea[data-fs-qr-copy-value]").TextContent);
+        Assert.NotNull(cut.Find("#FSQRCode_4_Image svg"));
+        Assert.StartsWith("data:image/png;base64,", cut.Find(".fs-qrcode__download-png").GetAttribute("href"));
+    }
+
+    [Fact]
+    public void Chart_draws_one_bar_per_category_of_its_json_source_in_scale()
+    {
+        var cut = Render<FSChart>(p => p.Add(x => x.FonteDadosJson, """[{"Mes":"Jan","Valor":10},{"Mes":"Fev","Valor":"20"}]"""));
+
+        var heights = cut.FindAll("svg rect").Select(bar => double.Parse(bar.GetAttribute("height")!, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+        Assert.Equal(2, heights.Length);
+        Assert.Equal(heights[1] / 2, heights[0], 2);
+        Assert.Equal(["Jan", "Fev"], cut.FindAll(".fs-chart__legend-text").Select(item => item.TextContent));
+    }
+
+    [Fact]
+    public void Tab_click_activates_its_pane_and_reports_the_key()
+    {
+        string? active = null;
+        RenderFragment text(string value) => builder => builder.AddContent(0, value);
+        var cut = Render<FSTab>(p => p.Add(x => x.Id, "abas")
+            .Add(x => x.Itens, [new("a", "Dados", text("um")), new("b", "Bloqueada", text("dois"), Disabled: true), new("c", "Notas", text("três"))])
+            .Add(x => x.AbaAtivaChanged, (string? key) => active = key));
+
+        cut.Find("[data-fs-tab-key=c]").Click();
+
+        Assert.Equal("c", active);
+        Assert.Equal("três", cut.Find(".tab-pane.active").TextContent);
+        Assert.Equal("c", cut.Find("#abas_Active").GetAttribute("value"));
+    }
+
+    [Fact]
+    public void Timeline_reads_serialized_items_and_skips_those_without_a_title()
+    {
+        var cut = Render<FSTimeline>(p => p.Add(x => x.ItensSerializados, "10/01|Criado|Pedido aberto|sucesso;;11/01|Recusado||erro;;12/01||sem título"));
+
+        var items = cut.FindAll(".fs-timeline__item");
+        Assert.Equal(2, items.Count);
+        Assert.Contains("fs-timeline__item--success", items[0].ClassName);
+        Assert.Equal("Recusado", items[1].QuerySelector("strong")!.TextContent);
+        Assert.Contains("fs-timeline__item--danger", items[1].ClassName);
+    }
+
+    [Theory]
+    [InlineData("/fotos/ana.png", true)]
+    [InlineData("javascript:alert(1)", false)]
+    public void Avatar_shows_a_safe_image_or_the_initials(string url, bool image)
+    {
+        var cut = Render<FSAvatar>(p => p.Add(x => x.Nome, "Ana Maria Souza").Add(x => x.ImagemUrl, url).Add(x => x.Status, "ocupado"));
+
+        Assert.Equal(image, cut.FindAll("img").Count == 1);
+        Assert.Equal(image ? 0 : 1, cut.FindAll("span[aria-hidden]").Count(span => span.TextContent == "AS"));
+        Assert.NotNull(cut.Find(".fs-avatar__status--busy"));
+    }
+
+    [Fact]
+    public void Theme_scopes_its_variables_and_drops_unsafe_values()
+    {
+        var cut = Render<FSTheme>(p => p.Add(x => x.EscopoCss, ".painel").Add(x => x.CorPrimaria, "#112233")
+            .Add(x => x.CorSucesso, "red;}body{x:y").Add(x => x.Densidade, "compacta")
+            .Add(x => x.CssExtra, ".card{color:red;background:url(x)} .x{}"));
+
+        var css = cut.Find("style[data-fs-theme]").TextContent;
+        Assert.StartsWith(".painel{--fs-primary:#112233;--fs-success:#198754;", css);
+        Assert.Contains("--fs-density-height:32px", css);
+        Assert.EndsWith(".painel .card{color:red;}", css);
+        Assert.DoesNotContain("url(", css);
+    }
+
+    [Fact]
+    public void Acessibilidade_opens_its_panel_and_reflects_the_state_the_script_reports()
+    {
+        var cut = Render<FSAcessibilidade>(p => p.Add(x => x.ID_Componente, 2));
+
+        cut.Find(".fs-accessibility__trigger").Click();
+        cut.Find("[data-action=highContrast]").Click();
+        Assert.Equal(new object?[] { "highContrast", "MIVEMEX.Acessibilidade" }, JSInterop.VerifyInvoke("MIVEMEX_Core.accessibility").Arguments);
+        cut.InvokeAsync(() => cut.Instance.AccessibilityStateChanged(new() { ["highContrast"] = true }));
+
+        Assert.False(cut.Find("#FSAcessibilidade_2_panel").HasAttribute("hidden"));
+        Assert.Equal("true", cut.Find("[data-action=highContrast]").GetAttribute("aria-pressed"));
+    }
+
+    [Fact]
+    public void Wizard_stays_on_a_step_the_script_finds_invalid_then_advances_and_finishes()
+    {
+        var finished = false;
+        var firstStep = JSInterop.Setup<bool>("MIVEMEX_Core.wizardValidateStep", "FSWizard_7", 0);
+        JSInterop.Setup<bool>("MIVEMEX_Core.wizardValidateStep", "FSWizard_7", 1).SetResult(true);
+        RenderFragment field = builder => builder.AddMarkupContent(0, "<input required>");
+        var cut = Render<FSWizard>(p => p.Add(x => x.ID_Componente, 7)
+            .Add(x => x.Etapas, [new("Dados", field), new("Revisão", field)]).Add(x => x.OnFinish, () => finished = true));
+
+        firstStep.SetResult(false);
+        cut.Find("[data-fs-wizard-next]").Click();
+        Assert.Equal("1 / 2", cut.Find("[data-fs-wizard-counter]").TextContent);
+
+        firstStep.SetResult(true);
+        cut.Find("[data-fs-wizard-next]").Click();
+        cut.Find("[data-fs-wizard-finish]").Click();
+        Assert.Equal("2 / 2", cut.Find("[data-fs-wizard-counter]").TextContent);
+        Assert.True(finished);
+    }
+}
