@@ -143,6 +143,7 @@ public partial class FSGrid<TItem> : FSComponentBase, IDisposable
     private string NativeEditorValue(FSGridColumn<TItem> column, TItem item)
     {
         return column.FieldType is FSGridFieldType.Checkbox or FSGridFieldType.Switch or FSGridFieldType.BooleanText
+            or FSGridFieldType.Integer or FSGridFieldType.Decimal or FSGridFieldType.Currency
             ? Convert.ToString(column.Value(item), CultureInfo.InvariantCulture) ?? string.Empty
             : column.FormatValue(item, Culture);
     }
@@ -398,6 +399,7 @@ public partial class FSGrid<TItem> : FSComponentBase, IDisposable
 
     private sealed class DetailState
     {
+        public DetailState(TItem parent) { Parent = parent; Id = "fs-grid-detail-" + Guid.NewGuid().ToString("N"); Cancellation = new(); Rows = []; Loading = true; }
         public TItem Parent { get; }
         public string Id { get; }
         public CancellationTokenSource Cancellation { get; }
@@ -407,5 +409,5 @@ public partial class FSGrid<TItem> : FSComponentBase, IDisposable
         public bool Failed { get; set; }
     }
 
-    private sealed partial record GridRow(bool IsHeader, string Group, int Count, int Level, TItem Item);
+    private sealed partial record GridRow;
 }

@@ -62,9 +62,9 @@ public partial class FSGrid<TItem> : FSComponentBase, IDisposable
 
     private RenderFragment DisplayValue(FSGridColumn<TItem> column, TItem item, bool modal = false) => builder =>
     {
-        if (column.DisplayTemplate is not null)
+        if (column.Template is not null)
         {
-            builder.AddContent(0, column.DisplayTemplate(item));
+            builder.AddContent(0, column.Template(item));
         }
         else if (column.Name.Equals("Modo", StringComparison.OrdinalIgnoreCase)
                                    && column.Value(item) is Enum modeValue)
@@ -86,7 +86,7 @@ public partial class FSGrid<TItem> : FSComponentBase, IDisposable
         }
         else if (!modal && column.FieldType == FSGridFieldType.CheckList)
         {
-            foreach (var (code, class_) in column.CheckListBadgeKeys())
+            foreach (var (code, class_) in column.CheckListBadgeKeys(column.FormatValue(item, Culture)))
             {
                 builder.OpenComponent<MIVEMEX.Core.Components.FSModeBadge>(0);
                 builder.AddAttribute(1, nameof(MIVEMEX.Core.Components.FSModeBadge.Code), code);
@@ -318,7 +318,7 @@ public partial class FSGrid<TItem> : FSComponentBase, IDisposable
     private async Task DateFilterChangedAsync(string name, bool start, ChangeEventArgs args)
     {
         var filter = AdvancedFilter(name);
-        var value = DateTimeOffset.TryParse($"{args.Value}", out var parsed) ? parsed : (DateTimeOffset?)null;
+        var value = FSGridDateFilter.Parse($"{args.Value}", Colunas.FirstOrDefault(column => column.Name == name)?.FilterKind ?? FSGridFilterKind.Date, !start);
         _advancedFilters[name] = start ? filter with { Start = value } : filter with { End = value };
         _pageIndex = 0;
         await LoadAsync();

@@ -189,7 +189,7 @@ public partial class FSGrid<TItem> : FSComponentBase, IDisposable
         return !_refreshFailed;
     }
 
-    private RenderFragment OptionEditor(FSGridColumn<TItem> column, TItem item, bool inline)
+    private RenderFragment OptionEditor(FSGridColumn<TItem> column, TItem item, bool inline = false)
         => builder =>
         {
             builder.OpenComponent<FSGridOptionEditor<TItem>>(0);
@@ -203,7 +203,7 @@ public partial class FSGrid<TItem> : FSComponentBase, IDisposable
             builder.CloseComponent();
         };
 
-    private RenderFragment UploadEditor(FSGridColumn<TItem> column, TItem item, bool inline)
+    private RenderFragment UploadEditor(FSGridColumn<TItem> column, TItem item, bool inline = false)
         => builder =>
         {
             var token = (inline ? KeySelector!(item) : "modal") + "|" + column.Name;
@@ -228,7 +228,7 @@ public partial class FSGrid<TItem> : FSComponentBase, IDisposable
             builder.CloseComponent();
         };
 
-    private RenderFragment TagEditor(FSGridColumn<TItem> column, TItem item, bool inline)
+    private RenderFragment TagEditor(FSGridColumn<TItem> column, TItem item, bool inline = false)
         => builder =>
         {
             builder.OpenComponent<FSTagBox>(0);
@@ -263,7 +263,7 @@ public partial class FSGrid<TItem> : FSComponentBase, IDisposable
             builder.CloseComponent();
         };
 
-    private RenderFragment RichEditor(FSGridColumn<TItem> column, TItem item, bool inline)
+    private RenderFragment RichEditor(FSGridColumn<TItem> column, TItem item, bool inline = false)
         => builder =>
         {
             builder.OpenComponent<MIVEMEX.Core.Components.FSHTMLEditor>(0);

@@ -8,7 +8,21 @@ namespace MIVEMEX.Core.Grid
     public sealed record FSGridOption(string? Value, string Text, IReadOnlyDictionary<string, string> MultiTexts, bool Disabled = false);
     public sealed record FSGridGroup<TItem>(string Key, IReadOnlyList<TItem> Items);
     public sealed record FSGridLoadProgress(int Loaded, int? Total, bool Completed, bool Paused = false, bool Failed = false);
-    public sealed record FSGridOperation<TItem>(string Kind, TItem Item, string? Key = null);
+    public sealed record FSGridOperation<TItem>(string Kind, TItem Item = default!, string? Key = null);
+    public enum FSGridSortDirection { None = 0, Ascending, Descending }
+    public enum FSGridFilterKind { Text = 0, Date, DateTime, Tags }
+    /// <summary>Filtered: the current query, all pages.</summary>
+    public enum FSGridExportScope { Filtered = 0, CurrentPage, All }
+    public enum FSGridFieldType
+    {
+        Text = 0, LongText, TextArea, Html, Integer, Decimal, Currency, Date, DateTime, Checkbox, Switch, BooleanText,
+        Select, FilteredSelect, Radio, CheckList, MultiSelect, Tags, ButtonGroup, Color, Upload, Label, Matrix,
+        SelectList, ApiSelectList, Combobox, CheckBoxList, ToggleButton, BooleanCheckBox, BooleanRadioButton
+    }
+    public sealed record FSGridDetailRow(string Key, IReadOnlyDictionary<string, object?> Values);
+    public sealed record FSGridDetailQuery<TItem>(TItem Parent, string ParentKey, string? ParentColumn);
+    public sealed record FSGridBatchAction(string Key, string Title, string CssClass = "btn btn-outline-secondary btn-sm", bool RequiresSelection = true);
+    public sealed record FSGridBatchOperation<TItem>(string Action, IReadOnlyList<TItem> Items);
     public enum FSGridOperationStatus { Succeeded, Cancelled, Failed }
     public sealed record FSGridOperationResult(FSGridOperationStatus Status, string? Code = null)
     {

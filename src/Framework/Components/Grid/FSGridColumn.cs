@@ -93,12 +93,14 @@ public sealed class FSGridColumn<TItem>
         string resolved=localizer.Get(key,d);
         return string.IsNullOrWhiteSpace(OptionResourceClass)?resolved:localizer.Get(OptionResourceClass.Trim()+"."+key,resolved);
     }
-    public string FormatDisplayValue(TItem item, IFSLocalizer? localizer, IFormatProvider? provider=null)
+    public string FormatDisplayValue(TItem item, IFSLocalizer? localizer = null, IFormatProvider? provider=null)
     {
         string v=FormatValue(item,provider);
         if(FieldType==FSGridFieldType.BooleanText){bool? b=BooleanValue(item);return b.HasValue ? localizer?.Get(b.Value?"grid.boolean_true":"grid.boolean_false",b.Value?"Sim":"Não") ?? (b.Value?"Sim":"Não") : "";}
         return !IsOptionField?v:(FieldType is FSGridFieldType.CheckList or FSGridFieldType.CheckBoxList or FSGridFieldType.ToggleButton ? string.Join(", ",TagValues(v).Select(tag=>OptionText(tag,localizer))) : OptionText(v,localizer));
     }
+    public string? CodigoValor { get; init; }
+    public IEnumerable<(string, string)> CheckListBadgeKeys(string? value)=>TagValues(value).Select(tag=>(OptionText(tag,null),"text-bg-secondary"));
     public bool? BooleanValue(TItem item){var v=Value(item);if(v is null||v is DBNull||string.IsNullOrWhiteSpace(v.ToString())){return null;} return v is bool b?b:v.ToString()!.Trim().ToLowerInvariant() is "true" or "1" or "sim" or "yes";}
     public bool Sortable { get; init; } = true;
     public bool Searchable { get; init; } = true;
