@@ -1,0 +1,123 @@
+using MIVEMEX.Core.Components;
+using MIVEMEX.Core.Files;
+using MIVEMEX.Core.Localization;
+using MIVEMEX.Core.Security;
+using Microsoft.AspNetCore.Components.Forms;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace MIVEMEX.Core.Tests;
+
+public class FileComponentTests : BunitContext
+{
+    private readonly FSLocalFileStorage _storage = TestFiles.Storage(out _, ".pdf", ".png");
+
+    public FileComponentTests()
+    {
+        Services.AddScoped<IFSLocalizer, FSLocalizer>();
+        Services.AddSingleton<IFSFileStorage>(_storage);
+        Services.AddSingleton<IFSFileManagerStorage>(_storage);
+        Services.AddSingleton<IFSFileManagerAuthorizer, FSAllowFileManagerAuthorizer>();
+        Services.AddSingleton<IFSHtmlSanitizer, FSHtmlSanitizer>();
+        AddAuthorization().SetAuthorized("ana");
+        foreach (var name in new[] { "dependencyRegister", "localizedFileInitialize", "fileManagerInitialize", "fileManagerFocus",
+                     "modalInitialize", "modalDispose", "htmlEditor.initialize", "click" })
+            JSInterop.SetupVoid("MIVEMEX_Core." + name, _ => true).SetVoidResult();
+        JSInterop.Setup<bool>("MIVEMEX_Core.initializeCompositeValidation", _ => true).SetResult(true);
+    }
+
+    private string Text(string key) => Services.GetRequiredService<IFSLocalizer>()[key];
+
+    private static InputFileContent File(string name, string type) =>
+        InputFileContent.CreateFromBinary(TestFiles.Genuine(type), name);
+
+    private IReadOnlyList<FSStoredFile> Stored() => _storage.ListAsync().Result;
+
+    [Fact]
+    public void FSUpload_stores_the_picked_file_binds_its_id_previews_and_deletes_it()
+    {
+        string? value = null;
+        var cut = Render<FSUpload>(p => p.Add(x => x.ValoresComponenteChanged, (string v) => value = v));
+
+        cut.FindComponent<InputFile>().UploadFiles(File("Contrato.pdf", ".pdf"));
+        cut.Find("button.fs-upload-send").Click();
+
+        cut.WaitForAssertion(() => Assert.Contains("Contrato.pdf", cut.Find(".fs-upload-item").TextContent));
+        var stored = Assert.Single(Stored());
+        Assert.Equal(stored.Id, value);
+        Assert.Equal("100", cut.Find("[role=progressbar]").GetAttribute("aria-valuenow"));
+        cut.Find(".fs-upload-preview-link").Click();
+        Assert.Equal("/_mivemex/files/" + stored.Id + "?preview=1", cut.Find("iframe").GetAttribute("src"));
+        cut.Find(".fs-upload-delete").Click();
+        cut.WaitForAssertion(() => Assert.Equal("", value));
+        Assert.Empty(Stored());
+    }
+
+    [Theory]
+    [InlineData("Planilha.exe", ".pdf", "upload.extension_denied")]
+    [InlineData("Falso.pdf", ".png", "upload.rejected")]
+    public void FSUpload_shows_why_a_file_was_rejected(string name, string content, string message)
+    {
+        var cut = Render<FSUpload>(p => p.Add(x => x.HabilitarUploadAutomatico, true));
+
+        cut.FindComponent<InputFile>().UploadFiles(File(name, content));
+
+        cut.WaitForAssertion(() => Assert.Equal(Text(message) + ": " + name, cut.Find("[role=alert]").TextContent));
+        Assert.Empty(Stored());
+    }
+
+    [Fact]
+    public void FSFileList_links_the_stored_files_with_their_sizes()
+    {
+        FSStoredFile[] files = [new("abc.pdf", "Contrato.pdf", 2048, DateTimeOffset.Now), new("def.png", "Foto.png", 3 * 1024 * 1024, DateTimeOffset.Now)];
+
+        var cut = Render<FSFileList>(p => p.Add(x => x.ArquivosTipados, files).Add(x => x.BasePath, "/_mivemex/files/").Add(x => x.MostrarTamanho, true));
+
+        var links = cut.FindAll("a.list-group-item");
+        Assert.Equal(["/_mivemex/files/abc.pdf", "/_mivemex/files/def.png"], links.Select(a => a.GetAttribute("href")));
+        Assert.Equal(["Contrato.pdf2.0 KB", "Foto.png3.0 MB"], links.Select(a => a.TextContent.Replace(",", ".")));
+    }
+
+    [Fact]
+    public void FSFileManager_creates_a_folder_uploads_into_it_searches_renames_and_deletes()
+    {
+        var cut = Render<FSFileManager>(p => p.Add(x => x.UrlBase, "/_mivemex/files/"));
+
+        cut.Find(".bi-folder-plus").ParentElement!.Click();
+        cut.Find("input[id$=_new]").Change("Docs");
+        cut.Find("input[id$=_new] ~ button.btn-primary").Click();
+        cut.WaitForAssertion(() => cut.Find("tbody button.btn-link").Click());
+        cut.WaitForAssertion(() => Assert.Equal("Docs", cut.Find(".breadcrumb-item:last-child").TextContent));
+        cut.FindComponent<InputFile>().UploadFiles(File("Contrato.pdf", ".pdf"));
+        cut.WaitForAssertion(() => Assert.Equal("Contrato.pdf", cut.Find("tbody a").TextContent));
+        var id = Assert.Single(Stored()).Id;
+        Assert.Equal("/_mivemex/files/" + id, cut.Find("tbody a").GetAttribute("href"));
+
+        cut.Find(".breadcrumb-item button").Click();
+        cut.WaitForAssertion(() => Assert.Equal("Docs", cut.Find("tbody button.btn-link").TextContent));
+        cut.Find("input[type=search]").Input("contr");
+        cut.Find("input[type=search]").KeyUp("t");
+        cut.WaitForAssertion(() => Assert.Equal("Contrato.pdf", cut.Find("tbody a").TextContent));
+
+        cut.Find("[data-fs-fm-rename]").Click();
+        cut.Find("input[id$=_rename]").Change("Contrato 2025.pdf");
+        cut.Find("input[id$=_rename] ~ button.btn-primary").Click();
+        cut.WaitForAssertion(() => Assert.Equal("Contrato 2025.pdf", Assert.Single(Stored()).Name));
+
+        cut.Find("button.btn-outline-danger").Click();
+        cut.FindAll(".modal-footer button").Last().Click();
+        cut.WaitForAssertion(() => Assert.Empty(Stored()));
+    }
+
+    [Fact]
+    public void FSFileManager_uploads_a_folder_with_its_subfolders()
+    {
+        JSInterop.Setup<string[]>("MIVEMEX_Core.fileManagerRelativePaths", _ => true).SetResult(["Fotos/2025/a.png", "Fotos/b.pdf"]);
+        var cut = Render<FSFileManager>(p => p.Add(x => x.PermitirUploadPasta, true));
+
+        cut.FindComponents<InputFile>()[1].UploadFiles(File("a.png", ".png"), File("b.pdf", ".pdf"));
+
+        cut.WaitForAssertion(() => Assert.Equal(2, Stored().Count));
+        Assert.Equal("a.png", Assert.Single(_storage.BrowseAsync("Fotos/2025").Result).Name);
+        Assert.Equal("b.pdf", Assert.Single(_storage.BrowseAsync("Fotos").Result, e => !e.IsDirectory).Name);
+    }
+}
