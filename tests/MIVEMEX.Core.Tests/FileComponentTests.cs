@@ -120,4 +120,104 @@ public class FileComponentTests : BunitContext
         Assert.Equal("a.png", Assert.Single(_storage.BrowseAsync("Fotos/2025").Result).Name);
         Assert.Equal("b.pdf", Assert.Single(_storage.BrowseAsync("Fotos").Result, e => !e.IsDirectory).Name);
     }
+
+    // The real script answers set/insert calls with the editor's innerHTML.
+    private void EditorAnswers(string typed)
+    {
+        JSInterop.Setup<string>("MIVEMEX_Core.htmlEditor.set", _ => true).SetResult("");
+        JSInterop.Setup<string>("MIVEMEX_Core.htmlEditor.html", _ => true).SetResult(typed);
+    }
+
+    [Fact]
+    public void FSHTMLEditor_sanitizes_on_the_server_and_cleans_Word_html()
+    {
+        EditorAnswers("<p class=\"MsoNormal\" style=\"margin-bottom:0cm\"><span lang=\"PT-BR\">Olá</span><o:p></o:p></p><script>alert(1)</script>");
+        string? value = null;
+        var cut = Render<FSHTMLEditor>(p => p.Add(x => x.ValorComponente, "<p onclick=\"x()\">Oi</p><img src=\"x\" onerror=\"alert(1)\">")
+            .Add(x => x.ValorComponenteChanged, (string v) => value = v));
+
+        Assert.Equal("<p>Oi</p><img src=\"x\">", cut.Find(".fs-html-preview").InnerHtml);
+        cut.Find(".fs-html-editor-surface").Input("");
+
+        cut.WaitForAssertion(() => Assert.Equal("<p><span>Olá</span></p>", value));
+    }
+
+    [Fact]
+    public void FSHTMLEditor_keeps_the_text_within_MaxLength()
+    {
+        EditorAnswers("<p>abcdefghij</p>");
+        string? value = null;
+        var cut = Render<FSHTMLEditor>(p => p.Add(x => x.MaxLength, 5).Add(x => x.ValorComponenteChanged, (string v) => value = v));
+
+        cut.Find(".fs-html-editor-surface").Input("");
+
+        cut.WaitForAssertion(() => Assert.Equal("abcde", value));
+        Assert.Contains(JSInterop.Invocations["MIVEMEX_Core.htmlEditor.set"], i => "abcde".Equals(i.Arguments[1]));
+    }
+
+    [Fact]
+    public void FSHTMLEditor_inserts_a_template()
+    {
+        EditorAnswers("");
+        JSInterop.Setup<string>("MIVEMEX_Core.htmlEditor.insertHtml", i => "<p>Att.</p>".Equals(i.Arguments[1])).SetResult("<p>Oi</p><p>Att.</p>");
+        string? value = null;
+        var cut = Render<FSHTMLEditor>(p => p.Add(x => x.TemplatesHtml, "Assinatura|<p>Att.</p>").Add(x => x.ValorComponenteChanged, (string v) => value = v));
+
+        cut.Find(".fs-html-template-bar select").Change("Assinatura");
+
+        cut.WaitForAssertion(() => Assert.Equal("<p>Oi</p><p>Att.</p>", value));
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void FSHTMLEditor_stores_an_image_on_the_server_or_inlines_it(bool server)
+    {
+        EditorAnswers("");
+        string? url = null;
+        JSRuntimeInvocationHandler<string>? insert = null;
+        insert = JSInterop.Setup<string>("MIVEMEX_Core.htmlEditor.insertImage", i =>
+        {
+            url = (string)i.Arguments[1]!;
+            insert!.SetResult($"<p><img src=\"{url}\" alt=\"logo.png\"></p>");
+            return true;
+        });
+        string? value = null;
+        var cut = Render<FSHTMLEditor>(p => p.Add(x => x.UsarUploadServidor, server).Add(x => x.ValorComponenteChanged, (string v) => value = v));
+
+        cut.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromBinary(TestFiles.Genuine(".png"), "logo.png", contentType: "image/png"));
+
+        cut.WaitForAssertion(() => Assert.Equal($"<p><img src=\"{url}\" alt=\"logo.png\"></p>", value));
+        if (server)
+        {
+            var stored = Assert.Single(Stored());
+            Assert.Equal(("/_mivemex/files/" + stored.Id, "htmlimg_logo.png"), (url, stored.Name));
+        }
+        else
+        {
+            Assert.Equal("data:image/png;base64," + Convert.ToBase64String(TestFiles.Genuine(".png")), url);
+            Assert.Empty(Stored());
+        }
+    }
+
+    [Fact]
+    public void FSSignaturePad_binds_strokes_and_its_Undo_and_Clear_reach_the_value()
+    {
+        var png = "data:image/png;base64," + Convert.ToBase64String(TestFiles.Genuine(".png"));
+        var module = JSInterop.SetupModule(i => i.Arguments[0] is string path && path.StartsWith("./_content/MIVEMEX.Core/mivemex.signature.js"));
+        module.SetupVoid("initialize", _ => true).SetVoidResult();
+        module.SetupVoid("clear", _ => true).SetVoidResult();
+        module.Setup<string>("undo", _ => true).SetResult(png);
+        string? value = null;
+        var cut = Render<FSSignaturePad>(p => p.Add(x => x.ValorComponenteChanged, (string? v) => value = v));
+
+        cut.InvokeAsync(() => cut.Instance.SignatureChanged("data:image/png;base64," + Convert.ToBase64String([.. TestFiles.Genuine(".png"), 1])));
+        Assert.NotEqual(png, value);
+        Assert.Contains("is-signed", cut.Find(".fs-signature-pad").ClassName);
+        cut.Find("[data-fs-signature-undo]").Click();
+        Assert.Equal(png, value);
+        cut.Find("[data-fs-signature-clear]").Click();
+        Assert.Null(value);
+        Assert.DoesNotContain("is-signed", cut.Find(".fs-signature-pad").ClassName);
+    }
 }
