@@ -116,4 +116,17 @@ public class LayoutTests : HostContext
         Assert.Equal("2 / 2", cut.Find("[data-fs-wizard-counter]").TextContent);
         Assert.True(finished);
     }
+
+    [Fact]
+    public void ComponentDocs_documents_the_requested_components_with_the_shipped_semantics()
+    {
+        var cut = Render<FSComponentDocs>(p => p.Add(x => x.Componentes, "FSAlert; FSNaoExiste; FSWizardStep").Add(x => x.IncluirBaseComum, false));
+
+        Assert.Equal(["FSAlert", "FSWizardStepDefinition"], cut.FindAll("article h3 code").Select(code => code.TextContent));
+        var alert = cut.FindAll("article")[0];
+        Assert.StartsWith("Alerta Bootstrap", alert.QuerySelector("p")!.TextContent);
+        Assert.StartsWith("<FSAlert ", alert.QuerySelector("pre code")!.TextContent);
+        var tipo = alert.QuerySelectorAll("tbody tr").Single(row => row.QuerySelector("code")!.TextContent == "Tipo");
+        Assert.Equal("info, sucesso, erro, aviso, primario ou secundario.", tipo.Children[^1].TextContent);
+    }
 }
