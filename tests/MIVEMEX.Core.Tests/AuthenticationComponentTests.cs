@@ -31,8 +31,7 @@ public class AuthenticationComponentTests : HostContext
     [Fact]
     public void LoginSocial_consumes_the_result_delivered_to_the_page_and_goes_on()
     {
-        var store = new FSLoginResultStore(TimeProvider.System);
-        Services.AddSingleton(store);
+        var store = Services.GetRequiredService<FSLoginResultStore>();
         var start = store.Start("Google", "login", "/painel", "/erro", "/entrar")!;
         store.Complete(start.Id, "Google", start.Secret, new FSLoginSocialResult(true, "Google", Email: "ana@example.com"));
         var ticket = store.IssueDelivery(start.Id, "login", start.Secret);

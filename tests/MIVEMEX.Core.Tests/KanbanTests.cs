@@ -1,21 +1,13 @@
 using MIVEMEX.Core.Components;
 using MIVEMEX.Core.Kanban;
-using MIVEMEX.Core.Localization;
 using MIVEMEX.Core.Models;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace MIVEMEX.Core.Tests;
 
-public class KanbanTests : BunitContext
+public class KanbanTests : HostContext
 {
     private static readonly FSKanbanColumn[] Columns = [new("todo", "A fazer"), new("done", "Feito")];
     private static readonly FSKanbanCard[] Cards = [new("a", "todo", "Card A"), new("b", "todo", "Card B")];
-
-    public KanbanTests()
-    {
-        Services.AddScoped<IFSLocalizer, FSLocalizer>();
-        JSInterop.Mode = JSRuntimeMode.Loose;
-    }
 
     [Fact]
     public void Moving_a_card_to_the_next_column_reports_the_move_and_the_new_state()
