@@ -142,3 +142,131 @@ public class GridTests : HostContext
             Task.FromResult(FSGridQueryProcessor.Apply(items, query, columns));
     }
 }
+
+public class GridLayoutTests : HostContext
+{
+    private IRenderedComponent<FSGrid<Pessoa>> Grid(bool provider, Action<ComponentParameterCollectionBuilder<FSGrid<Pessoa>>> extra, FSGridColumn<Pessoa>[]? columns = null)
+    {
+        var items = GridTests.People();
+        columns ??= GridTests.Columns();
+        return Render<FSGrid<Pessoa>>(p =>
+        {
+            p.Add(x => x.Colunas, columns).Add(x => x.KeySelector, x => x.Id).Add(x => x.Culture, CultureInfo.InvariantCulture);
+            if (provider) p.Add(x => x.Provider, new PessoaProvider(items, columns)); else p.Add(x => x.Itens, items);
+            extra(p);
+        });
+    }
+
+    private static string[] Headers(IRenderedComponent<FSGrid<Pessoa>> cut) => cut.FindAll("thead th[data-column]").Select(th => th.GetAttribute("data-column")!).ToArray();
+
+    [Theory, InlineData(false), InlineData(true)]
+    public void Groups_by_the_chosen_column_and_by_AgruparPor_on_two_levels(bool provider)
+    {
+        var cut = Grid(provider, p => p.Add(x => x.HabilitarAgrupamento, true));
+        cut.Find("select[aria-label='Agrupar por']").Change("Cidade");
+        Assert.Equal(["Cidade: Natal", "Cidade: Recife"], cut.FindAll("tbody .fs-grid-group-label").Select(e => e.TextContent).ToArray());
+
+        cut = Grid(provider, p => p.Add(x => x.AgruparPor, "Cidade;Nome"));
+        Assert.Equal(["fs-grid-group-level-1", "fs-grid-group-level-2", "fs-grid-group-level-1", "fs-grid-group-level-2", "fs-grid-group-level-2"],
+            cut.FindAll("tbody tr.fs-grid-group-row").Select(tr => tr.ClassList.Last()).ToArray());
+        Assert.Equal("Nome: Carla (1)", cut.FindAll("tbody tr.fs-grid-group-row")[4].TextContent);
+    }
+
+    [Fact]
+    public void Columns_of_one_visual_group_share_a_cell_except_when_editing_inline()
+    {
+        var columns = GridTests.Columns();
+        columns[0] = new() { Name = "Nome", Title = "Nome", Value = p => p.Nome, SetValue = (p, v) => p.Nome = v as string ?? "", VisualGroup = 1, VisualGroupTitle = "Pessoa" };
+        columns[1] = new() { Name = "Cidade", Title = "Cidade", Value = p => p.Cidade, SetValue = (p, v) => p.Cidade = v as string ?? "", VisualGroup = 1, ShowTitleInVisualGroup = true };
+        var cut = Grid(false, _ => { }, columns);
+        Assert.Equal(["Nome", "Saldo", "Data"], Headers(cut));
+        Assert.StartsWith("Pessoa", cut.Find("thead th[data-column=Nome]").TextContent.Trim());
+        var cell = cut.Find("tbody tr td:has(.fs-grid-visual-value[data-field=Nome])");
+        Assert.Equal("Ana Cidade: Recife", string.Join(" ", cell.QuerySelectorAll(".fs-grid-visual-value").Select(e => e.TextContent)));
+        Assert.Single(cell.QuerySelectorAll("br"));
+
+        cut = Grid(false, p => p.Add(x => x.HabilitarEdicaoInlineAberta, true), columns);
+        Assert.Equal(["Nome", "Cidade", "Saldo", "Data"], Headers(cut));
+    }
+
+    [Theory, InlineData(false), InlineData(true)]
+    public void Column_chooser_hides_a_column_and_moving_reorders_them(bool provider)
+    {
+        var cut = Grid(provider, p => p.Add(x => x.HabilitarSeletorColunas, true).Add(x => x.HabilitarMoverColunas, true));
+        cut.FindAll(".fs-grid-column-menu label").Single(l => l.TextContent == "Saldo").QuerySelector("input")!.Change(false);
+        Assert.Equal(["Nome", "Cidade", "Data"], Headers(cut));
+        cut.FindAll("th[data-column=Nome] .fs-grid-column-move button")[1].Click();
+        Assert.Equal(["Cidade", "Nome", "Data"], Headers(cut));
+        cut.Find("th[data-column=Data]").TriggerEvent("ondragstart", new Microsoft.AspNetCore.Components.Web.DragEventArgs());
+        cut.Find("th[data-column=Cidade]").TriggerEvent("ondrop", new Microsoft.AspNetCore.Components.Web.DragEventArgs());
+        Assert.Equal(["Data", "Cidade", "Nome"], Headers(cut));
+    }
+
+    [Theory, InlineData(false), InlineData(true)]
+    public void Card_view_shows_each_record_as_a_card_and_can_be_forced(bool provider)
+    {
+        var cut = Grid(provider, p => p.Add(x => x.ColunaPrincipalCardView, "Cidade"));
+        var cards = cut.FindAll(".fs-grid-card-view article.fs-grid-card");
+        Assert.Equal(3, cards.Count);
+        Assert.Equal("Recife", cards[0].QuerySelector(".fs-grid-card__main-value")!.TextContent);
+        Assert.Equal(["Nome", "Saldo", "Data"], cards[0].QuerySelectorAll("dt").Select(dt => dt.TextContent).ToArray());
+        cut.Find(".fs-grid-toggle-cards").Click();
+        Assert.Contains("fs-grid-cards-forced", cut.Find(".fs-grid-card-view").ClassName);
+        Assert.Contains("d-none", cut.Find(".fs-grid-table-wrap").ClassName);
+    }
+}
+
+public class GridDetailTests : HostContext
+{
+    private static readonly FSGridColumn<FSGridDetailRow>[] DetailColumns =
+    [
+        new() { Name = "Item", Title = "Item", Value = row => row.Values["Item"] },
+        new() { Name = "Qtd", Title = "Qtd", Value = row => row.Values["Qtd"] },
+    ];
+
+    private static FSGridDetailRow Row(string key, string parent, string item, int qtd) =>
+        new(key, new Dictionary<string, object?> { ["Pedido"] = parent, ["Item"] = item, ["Qtd"] = qtd });
+
+    private sealed class Details : IFSGridDetailProvider<Pessoa>
+    {
+        public List<FSGridDetailQuery<Pessoa>> Queries { get; } = [];
+        public Task<FSGridDetailResult> QueryDetailsAsync(FSGridDetailQuery<Pessoa> query, CancellationToken cancellationToken)
+        {
+            Queries.Add(query);
+            return Task.FromResult(new FSGridDetailResult(query.ParentKey == "1" ? [Row("x", "1", "Caneta", 3)] : []));
+        }
+    }
+
+    private IRenderedComponent<FSGrid<Pessoa>> Grid(Action<ComponentParameterCollectionBuilder<FSGrid<Pessoa>>> extra) =>
+        Render<FSGrid<Pessoa>>(p =>
+        {
+            p.Add(x => x.Colunas, GridTests.Columns()).Add(x => x.KeySelector, x => x.Id).Add(x => x.Itens, GridTests.People())
+             .Add(x => x.HabilitarDetailRow, true).Add(x => x.DetailItems, DetailColumns).Add(x => x.DetailRowChavePai, "Pedido");
+            extra(p);
+        });
+
+    private static string[] DetailItems(IRenderedComponent<FSGrid<Pessoa>> cut, string parent) =>
+        cut.FindAll($"tr.fs-grid-detail-row[data-parent='{parent}'] tbody [data-field=Item]").Select(e => e.TextContent).ToArray();
+
+    [Fact]
+    public void Detail_rows_of_a_parent_open_from_DetailRows()
+    {
+        var cut = Grid(p => p.Add(x => x.DetailRows, [Row("a", "1", "Lápis", 2), Row("b", "1", "Borracha", 1), Row("c", "2", "Régua", 5)]));
+        Assert.Empty(cut.FindAll("tr.fs-grid-detail-row"));
+        cut.Find("tbody tr[aria-label^=Ana] .fs-grid-detail-toggle").Click();
+        Assert.Equal(["Lápis", "Borracha"], DetailItems(cut, "1"));
+        Assert.Equal("true", cut.Find("tbody tr[aria-label^=Ana] .fs-grid-detail-toggle").GetAttribute("aria-expanded"));
+        cut.Find("tbody tr[aria-label^=Ana] .fs-grid-detail-toggle").Click();
+        Assert.Empty(cut.FindAll("tr.fs-grid-detail-row"));
+    }
+
+    [Fact]
+    public void Detail_rows_come_from_the_detail_provider_and_an_empty_parent_says_so()
+    {
+        var provider = new Details();
+        var cut = Grid(p => p.Add(x => x.DetailProvider, provider).Add(x => x.DetailRowExpandido, true));
+        cut.WaitForAssertion(() => Assert.Equal(["Caneta"], DetailItems(cut, "1")));
+        Assert.Equal("Nenhum detalhe encontrado.", cut.Find("tr.fs-grid-detail-row[data-parent='2'] .fs-grid-detail-empty").TextContent);
+        Assert.Equal(("1", "Pedido", "Ana"), (provider.Queries[0].ParentKey, provider.Queries[0].ParentColumn, provider.Queries[0].Parent.Nome));
+    }
+}

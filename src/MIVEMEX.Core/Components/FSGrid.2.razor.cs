@@ -305,6 +305,22 @@ public partial class FSGrid<TItem> : FSComponentBase, IDisposable
                         __builder.CloseElement();
                         __builder.CloseElement();
                     }
+                    if (HabilitarCardMobile)
+                    {
+                        __builder.OpenElement(1090, "button");
+                        __builder.AddAttribute(1091, "type", "button");
+                        __builder.AddAttribute(1092, "class", "btn btn-outline-secondary border-0 btn-sm fs-grid-toggle-cards");
+                        __builder.AddAttribute(1093, "aria-pressed", _cardMode);
+                        __builder.AddAttribute(1094, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ToggleCardModeAsync));
+                        __builder.AddAttribute(1095, "b-l76ax3rrkr");
+                        __builder.AddMarkupContent(1096, "<i class=\"bi bi-card-list me-1\" aria-hidden=\"true\" b-l76ax3rrkr></i>");
+                        __builder.OpenElement(1097, "span");
+                        __builder.AddAttribute(1098, "class", "fs-grid-btn-text");
+                        __builder.AddAttribute(1099, "b-l76ax3rrkr");
+                        __builder.AddContent(1100, UI("Cartões"));
+                        __builder.CloseElement();
+                        __builder.CloseElement();
+                    }
                     if (HabilitarAgrupamento)
                     {
                         __builder.OpenElement(208, "select");
