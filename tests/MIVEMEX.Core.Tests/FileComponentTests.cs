@@ -1,5 +1,6 @@
 using MIVEMEX.Core.Components;
 using MIVEMEX.Core.Files;
+using MIVEMEX.Core.Grid;
 using MIVEMEX.Core.Localization;
 using MIVEMEX.Core.Security;
 using Microsoft.AspNetCore.Components.Forms;
@@ -20,7 +21,7 @@ public class FileComponentTests : BunitContext
         Services.AddSingleton<IFSHtmlSanitizer, FSHtmlSanitizer>();
         AddAuthorization().SetAuthorized("ana");
         foreach (var name in new[] { "dependencyRegister", "localizedFileInitialize", "fileManagerInitialize", "fileManagerFocus",
-                     "modalInitialize", "modalDispose", "htmlEditor.initialize", "click" })
+                     "modalInitialize", "modalDispose", "htmlEditor.initialize", "click", "gridUploadDrop" })
             JSInterop.SetupVoid("MIVEMEX_Core." + name, _ => true).SetVoidResult();
         JSInterop.Setup<bool>("MIVEMEX_Core.initializeCompositeValidation", _ => true).SetResult(true);
     }
@@ -219,5 +220,39 @@ public class FileComponentTests : BunitContext
         cut.Find("[data-fs-signature-clear]").Click();
         Assert.Null(value);
         Assert.DoesNotContain("is-signed", cut.Find(".fs-signature-pad").ClassName);
+    }
+
+    private sealed record Row(string? Anexo);
+
+    private static readonly FSGridColumn<Row> UploadColumn = new()
+    {
+        Name = "Anexo", Title = "Anexo", Value = row => row.Anexo, FieldType = FSGridFieldType.Upload, TamanhoMaximoKB = 1
+    };
+
+    [Fact]
+    public void FSGridUpload_stores_the_cell_file_and_previews_it()
+    {
+        string? value = null;
+        var cut = Render<FSGridUpload<Row>>(p => p.Add(x => x.Column, UploadColumn).Add(x => x.ValueChanged, (string? v) => value = v));
+
+        cut.FindComponent<InputFile>().UploadFiles(File("Nota.pdf", ".pdf"));
+        cut.WaitForAssertion(() => Assert.Equal(Assert.Single(Stored()).Id, value));
+        Assert.Equal("grid_Nota.pdf", Stored()[0].Name);
+        cut.Find(".fs-grid-upload-preview").Click();
+
+        cut.WaitForAssertion(() => Assert.Equal("/_mivemex/files/" + value + "?preview=1", cut.Find(".fs-grid-file-preview iframe").GetAttribute("src")));
+    }
+
+    [Fact]
+    public void FSGridUpload_says_the_file_is_missing_when_it_left_the_storage()
+    {
+        var id = _storage.SaveAsync("Nota.pdf", "application/pdf", new MemoryStream(TestFiles.Genuine(".pdf"))).Result.Id;
+        var cut = Render<FSGridUpload<Row>>(p => p.Add(x => x.Column, UploadColumn).Add(x => x.Value, id));
+        _storage.DeleteAsync(id).Wait();
+
+        cut.Find(".fs-grid-upload-preview").Click();
+
+        cut.WaitForAssertion(() => Assert.Equal(Text("grid.file_missing"), cut.Find("[role=status]").TextContent));
+        Assert.Empty(cut.FindAll("iframe"));
     }
 }
