@@ -184,6 +184,12 @@
             items[next].focus();
         }
     }
+    // Bootstrap's capturing dropdown key handler throws on a .dropdown-menu without a data-bs-toggle: the combo menu keys are handled here first.
+    window.addEventListener('keydown', event => {
+        if (!['Escape', 'ArrowDown', 'ArrowUp'].includes(event.key) || !event.target.closest || !event.target.closest('.dropdown-menu')) return;
+        for (const state of choices.values())
+            if (state.mode !== 'tag' && state.root.contains(event.target)) { event.stopPropagation(); choiceKey(state, event); return; }
+    }, true);
     document.addEventListener('pointerdown', event => {
         for (const state of choices.values())
             if (state.root.isConnected && !state.root.contains(event.target) && choiceOpen(state)) choiceClose(state, false);

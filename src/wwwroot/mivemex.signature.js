@@ -31,7 +31,7 @@ export function initialize(rootEl, canvasEl, penColor, penWidth, bgColor, height
     if (!canvasEl) return;
     dispose(canvasEl);
     const state = {
-        root: rootEl, canvas: canvasEl, ctx: canvasEl.getContext('2d'), penColor: penColor || '#111827',
+        root: rootEl, canvas: canvasEl, ctx: canvasEl.getContext('2d', { willReadFrequently: true }), penColor: penColor || '#111827',
         penWidth: penWidth || 2.5, bgColor: bgColor || '#ffffff', ref: dotnetRef, stack: [], blank: true, drawing: false
     };
     canvasEl.height = Math.max(1, height || canvasEl.height);
