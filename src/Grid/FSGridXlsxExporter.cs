@@ -1,4 +1,5 @@
 using System.IO.Compression;
+using System.Security;
 using System.Text;
 using System.Xml;
 using MIVEMEX.Core.Localization;
@@ -46,7 +47,7 @@ public static class FSGridXlsxExporter
         {
             sheet.Append("<c r=\"").Append(ColumnName(column++)).Append(row).Append('"');
             if (header) sheet.Append(" s=\"1\"");
-            sheet.Append(" t=\"inlineStr\"><is><t xml:space=\"preserve\">").Append(Escape(FSGridExportText.Clean(value))).Append("</t></is></c>");
+            sheet.Append(" t=\"inlineStr\"><is><t xml:space=\"preserve\">").Append(SecurityElement.Escape(FSGridExportText.Clean(XmlText(value)))).Append("</t></is></c>");
         }
         sheet.Append("</row>");
     }
@@ -59,16 +60,8 @@ public static class FSGridXlsxExporter
         return name;
     }
 
-    private static string Escape(string value)
-    {
-        var builder = new StringBuilder(value.Length);
-        foreach (char c in value)
-        {
-            if (!XmlConvert.IsXmlChar(c) && !char.IsSurrogate(c)) continue;
-            builder.Append(c switch { '&' => "&amp;", '<' => "&lt;", '>' => "&gt;", '"' => "&quot;", _ => c.ToString() });
-        }
-        return builder.ToString();
-    }
+    private static string XmlText(string? value) =>
+        new((value ?? "").Where(c => XmlConvert.IsXmlChar(c) || char.IsSurrogate(c)).ToArray());
 
     private static byte[] Package(string sheetData)
     {
