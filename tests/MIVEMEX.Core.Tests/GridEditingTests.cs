@@ -166,10 +166,10 @@ public class GridEditingTests : HostContext
         var cut = Grid(p => p.Add(x => x.HabilitarEdicaoInlineAberta, true), provider: provider);
         var save = () => cut.FindAll(".fs-grid-toolbar-actions button").Single(b => b.TextContent.Contains("Salvar"));
         Assert.True(save().HasAttribute("disabled"));
-        Assert.Equal("3", cut.Find("tbody tr[aria-label^=Bruno] input[type=number][step=any]").GetAttribute("value"));
-        cut.Find("tbody tr[aria-label^=Bruno] input[type=number][step=any]").Change("4.25");
+        Assert.Equal("10.5", cut.Find("tbody tr[aria-label^=Ana] input[type=number][step=any]").GetAttribute("value"));
+        cut.Find("tbody tr[aria-label^=Ana] input[type=number][step=any]").Change("4.25");
         save().Click();
-        Assert.Equal(("update-inline", "2", 4.25m), (_operations[0].Kind, _operations[0].Key, _operations[0].Item.Valor));
+        Assert.Equal(("update-inline", "1", 4.25m), (_operations[0].Kind, _operations[0].Key, _operations[0].Item.Valor));
     }
 
     [Theory, InlineData(false), InlineData(true)]

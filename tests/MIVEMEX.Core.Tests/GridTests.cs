@@ -270,3 +270,31 @@ public class GridDetailTests : HostContext
         Assert.Equal(("1", "Pedido", "Ana"), (provider.Queries[0].ParentKey, provider.Queries[0].ParentColumn, provider.Queries[0].Parent.Nome));
     }
 }
+
+public class GridCellTests : HostContext
+{
+    public enum Modo { Manual, Automatico }
+    public enum Situacao { Ativo, Inativo }
+    public sealed record Linha(string Id, Modo Modo, Situacao Status, int Nivel, string Perfis, string Texto);
+
+    [Fact]
+    public void Cells_show_enum_badges_coded_values_checklist_badges_and_templates()
+    {
+        FSGridColumn<Linha>[] columns =
+        [
+            new() { Name = "Modo", Title = "Modo", Value = l => l.Modo },
+            new() { Name = "Status", Title = "Status", Value = l => l.Status },
+            new() { Name = "Nivel", Title = "Nível", Value = l => l.Nivel, CodigoValor = "Baixo;Médio;Alto" },
+            new() { Name = "Perfis", Title = "Perfis", Value = l => l.Perfis, FieldType = FSGridFieldType.CheckList, Opcoes = "Administrador;Leitor", OpcoesValores = "adm;lei" },
+            new() { Name = "Texto", Title = "Texto", Value = l => l.Texto, Template = l => b => b.AddMarkupContent(0, $"<em>{l.Texto}</em>") },
+        ];
+        var cut = Render<FSGrid<Linha>>(p => p.Add(x => x.Colunas, columns).Add(x => x.KeySelector, l => l.Id)
+            .Add(x => x.Itens, [new Linha("1", Modo.Automatico, Situacao.Inativo, 2, "lei;adm", "livre")]));
+        string Cell(string field) => cut.Find($"tbody [data-field={field}]").InnerHtml;
+        Assert.Contains(">Automatico</span>", Cell("Modo"));
+        Assert.Contains("data-status=\"Inativo\"", Cell("Status"));
+        Assert.Equal("Alto", Cell("Nivel"));
+        Assert.Equal(["Leitor", "Administrador"], cut.FindAll("tbody [data-field=Perfis] .badge").Select(b => b.TextContent));
+        Assert.Equal("<em>livre</em>", Cell("Texto"));
+    }
+}
