@@ -42,10 +42,10 @@ public class FileComponentTests : BunitContext
         cut.FindComponent<InputFile>().UploadFiles(File("Contrato.pdf", ".pdf"));
         cut.Find("button.fs-upload-send").Click();
 
-        cut.WaitForAssertion(() => Assert.Contains("Contrato.pdf", cut.Find(".fs-upload-item").TextContent));
+        cut.WaitForAssertion(() => Assert.Equal("100", cut.Find("[role=progressbar]").GetAttribute("aria-valuenow")));
+        Assert.Contains("Contrato.pdf", cut.Find(".fs-upload-item").TextContent);
         var stored = Assert.Single(Stored());
         Assert.Equal(stored.Id, value);
-        Assert.Equal("100", cut.Find("[role=progressbar]").GetAttribute("aria-valuenow"));
         cut.Find(".fs-upload-preview-link").Click();
         Assert.Equal("/_mivemex/files/" + stored.Id + "?preview=1", cut.Find("iframe").GetAttribute("src"));
         cut.Find(".fs-upload-delete").Click();
