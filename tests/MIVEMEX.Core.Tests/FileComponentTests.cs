@@ -102,7 +102,8 @@ public class FileComponentTests : BunitContext
         cut.Find("[data-fs-fm-rename]").Click();
         cut.Find("input[id$=_rename]").Change("Contrato 2025.pdf");
         cut.Find("input[id$=_rename] ~ button.btn-primary").Click();
-        cut.WaitForAssertion(() => Assert.Equal("Contrato 2025.pdf", Assert.Single(Stored()).Name));
+        cut.WaitForAssertion(() => Assert.Equal("Contrato 2025.pdf", cut.Find("tbody a").TextContent));
+        Assert.Equal("Contrato 2025.pdf", Assert.Single(Stored()).Name);
 
         cut.Find("button.btn-outline-danger").Click();
         cut.FindAll(".modal-footer button").Last().Click();
