@@ -47,7 +47,7 @@ public class FileComponentTests : BunitContext
         var stored = Assert.Single(Stored());
         Assert.Equal(stored.Id, value);
         cut.Find(".fs-upload-preview-link").Click();
-        Assert.Equal("/_mivemex/files/" + stored.Id + "?preview=1", cut.Find("iframe").GetAttribute("src"));
+        Assert.Equal("/_mivemex/files/" + stored.Id + "?preview=1", cut.WaitForElement("iframe").GetAttribute("src"));
         cut.Find(".fs-upload-delete").Click();
         cut.WaitForAssertion(() => Assert.Equal("", value));
         Assert.Empty(Stored());
@@ -84,7 +84,7 @@ public class FileComponentTests : BunitContext
         var cut = Render<FSFileManager>(p => p.Add(x => x.UrlBase, "/_mivemex/files/"));
 
         cut.Find(".bi-folder-plus").ParentElement!.Click();
-        cut.Find("input[id$=_new]").Change("Docs");
+        cut.WaitForElement("input[id$=_new]").Change("Docs");
         cut.Find("input[id$=_new] ~ button.btn-primary").Click();
         cut.WaitForAssertion(() => cut.Find("tbody button.btn-link").Click());
         cut.WaitForAssertion(() => Assert.Equal("Docs", cut.Find(".breadcrumb-item:last-child").TextContent));
@@ -100,12 +100,13 @@ public class FileComponentTests : BunitContext
         cut.WaitForAssertion(() => Assert.Equal("Contrato.pdf", cut.Find("tbody a").TextContent));
 
         cut.Find("[data-fs-fm-rename]").Click();
-        cut.Find("input[id$=_rename]").Change("Contrato 2025.pdf");
+        cut.WaitForElement("input[id$=_rename]").Change("Contrato 2025.pdf");
         cut.Find("input[id$=_rename] ~ button.btn-primary").Click();
         cut.WaitForAssertion(() => Assert.Equal("Contrato 2025.pdf", cut.Find("tbody a").TextContent));
         Assert.Equal("Contrato 2025.pdf", Assert.Single(Stored()).Name);
 
         cut.Find("button.btn-outline-danger").Click();
+        cut.WaitForElement(".modal-footer");
         cut.FindAll(".modal-footer button").Last().Click();
         cut.WaitForAssertion(() => Assert.Empty(Stored()));
     }
