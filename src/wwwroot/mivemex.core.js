@@ -184,11 +184,14 @@
             items[next].focus();
         }
     }
-    // Bootstrap's capturing dropdown key handler throws on a .dropdown-menu without a data-bs-toggle: the combo menu keys are handled here first.
+    // Bootstrap's capturing dropdown key handler throws on a .dropdown-menu without a data-bs-toggle (the combo's and the grid's,
+    // which Blazor opens): those keys are kept from it here, and the combo menu keys handled.
     window.addEventListener('keydown', event => {
-        if (!['Escape', 'ArrowDown', 'ArrowUp'].includes(event.key) || !event.target.closest || !event.target.closest('.dropdown-menu')) return;
+        const menu = ['Escape', 'ArrowDown', 'ArrowUp'].includes(event.key) && event.target.closest && event.target.closest('.dropdown-menu');
+        if (!menu || (menu.parentElement && menu.parentElement.querySelector('[data-bs-toggle="dropdown"]'))) return;
+        event.stopPropagation();
         for (const state of choices.values())
-            if (state.mode !== 'tag' && state.root.contains(event.target)) { event.stopPropagation(); choiceKey(state, event); return; }
+            if (state.mode !== 'tag' && state.root.contains(event.target)) { choiceKey(state, event); return; }
     }, true);
     document.addEventListener('pointerdown', event => {
         for (const state of choices.values())
