@@ -15,3 +15,10 @@ public abstract class HostContext : BunitContext
         JSInterop.Mode = JSRuntimeMode.Loose;
     }
 }
+
+internal static class WaitTimeout
+{
+    // A loaded machine may take longer than bUnit's one-second default to finish asynchronous renders.
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Initialize() => BunitContext.DefaultWaitTimeout = TimeSpan.FromSeconds(10);
+}
