@@ -21,7 +21,7 @@ public class FileComponentTests : BunitContext
         Services.AddSingleton<IFSHtmlSanitizer, FSHtmlSanitizer>();
         AddAuthorization().SetAuthorized("ana");
         foreach (var name in new[] { "dependencyRegister", "localizedFileInitialize", "fileManagerInitialize", "fileManagerFocus",
-                     "modalInitialize", "modalDispose", "htmlEditor.initialize", "click", "gridUploadDrop" })
+                     "modalInitialize", "modalDispose", "htmlEditor.initialize", "click", "gridUploadDrop", "gridCaptureFocus", "gridRestoreFocus" })
             JSInterop.SetupVoid("MIVEMEX_Core." + name, _ => true).SetVoidResult();
         JSInterop.Setup<bool>("MIVEMEX_Core.initializeCompositeValidation", _ => true).SetResult(true);
     }
@@ -243,6 +243,19 @@ public class FileComponentTests : BunitContext
         cut.Find(".fs-grid-upload-preview").Click();
 
         cut.WaitForAssertion(() => Assert.Equal("/_mivemex/files/" + value + "?preview=1", cut.Find(".fs-grid-file-preview iframe").GetAttribute("src")));
+    }
+
+    [Fact]
+    public void A_grid_upload_cell_shows_the_stored_file_as_a_link_that_previews_it()
+    {
+        var id = _storage.SaveAsync("Nota.pdf", "application/pdf", new MemoryStream(TestFiles.Genuine(".pdf"))).Result.Id;
+        var cut = Render<FSGrid<Row>>(p => p.Add(x => x.Itens, [new Row(id)]).Add(x => x.KeySelector, _ => "1")
+            .Add(x => x.Colunas, [new() { Name = "Anexo", Title = "Anexo", Value = row => row.Anexo, FieldType = FSGridFieldType.Upload, UploadExibirComoLink = true }]));
+
+        cut.WaitForElement(".fs-grid-upload-link").Click();
+
+        Assert.Equal("Nota.pdf", cut.Find(".fs-grid-upload-link").TextContent);
+        cut.WaitForAssertion(() => Assert.Equal("/_mivemex/files/" + id + "?preview=1", cut.Find(".fs-grid-file-preview iframe").GetAttribute("src")));
     }
 
     [Fact]

@@ -46,7 +46,7 @@ public class GridRedisTests : HostContext
         }));
 
     private static void ShowsNames(IRenderedComponent<FSGrid<Pessoa>> cut, params string[] names) => cut.WaitForAssertion(() =>
-        Assert.Equal(names, cut.FindAll("tbody .fs-grid-visual-value[data-field=Nome]").Select(e => e.TextContent.Trim())), TimeSpan.FromSeconds(5));
+        Assert.Equal(names, cut.FindAll("tbody .fs-grid-visual-value[data-field=Nome]").Select(e => e.TextContent.Trim())));
 
     [Fact]
     public void A_second_identical_query_is_served_from_Redis_and_a_delete_invalidates_it()
@@ -60,7 +60,7 @@ public class GridRedisTests : HostContext
         Assert.Single(_provider.Queries);
 
         second.Find("tbody tr[aria-label^=Bruno] .fs-grid-actions-cell .btn-outline-danger").Click();
-        second.Find(".modal-footer .btn-danger").Click();
+        second.WaitForElement(".modal-footer .btn-danger").Click();
         ShowsNames(second, "Ana", "Carla");
 
         var queriesAfterDelete = _provider.Queries.Count;

@@ -95,6 +95,14 @@ public partial class FSGrid<TItem> : FSComponentBase, IDisposable
                 builder.AddContent(0, " ");
             }
         }
+        else if (column.FieldType == FSGridFieldType.Upload)
+        {
+            builder.OpenComponent<FSGridUpload<TItem>>(0);
+            builder.AddAttribute(1, nameof(FSGridUpload<TItem>.Column), column);
+            builder.AddAttribute(2, nameof(FSGridUpload<TItem>.Value), column.FormatValue(item, Culture));
+            builder.AddAttribute(3, nameof(FSGridUpload<TItem>.DisplayOnly), true);
+            builder.CloseComponent();
+        }
         else if (!modal && column.FieldType == FSGridFieldType.Html)
         {
             builder.AddContent(0, (MarkupString)column.FormatValue(item, Culture));
