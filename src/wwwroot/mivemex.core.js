@@ -652,10 +652,10 @@
             if (invalid.length > 0) invalid[0].reportValidity();
             return invalid.length === 0;
         },
-        gridInitializeEditors(gridId) {
-            const root = byId(gridId);
-            if (!once(root, 'gridEditors')) return;
-            root.addEventListener('input', event => {
+        gridInitializeEditors() {
+            // The modal editor renders beside the grid root, so one document listener serves every [data-fs-grid-text] input.
+            if (!once(document, 'gridEditors')) return;
+            document.addEventListener('input', event => {
                 const input = event.target;
                 if (!input.matches || !input.matches('[data-fs-grid-text]')) return;
                 let value = input.value;
