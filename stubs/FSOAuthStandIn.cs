@@ -17,7 +17,7 @@ public static class FSOAuthStandIn
     {
         endpoints.MapGet(prefix + "/authorize", (string client_id, string redirect_uri, string? state) => Results.Content(
             $"""
-            <!DOCTYPE html><html><head><meta charset="utf-8"><title>Provedor de teste</title></head><body>
+            <!DOCTYPE html><html><head><meta charset="utf-8"><link rel="icon" href="data:,"><title>Provedor de teste</title></head><body>
             <h1>Provedor OAuth de teste</h1><form method="post">
             <input type="hidden" name="redirect_uri" value="{WebUtility.HtmlEncode(redirect_uri)}">
             <input type="hidden" name="state" value="{WebUtility.HtmlEncode(state)}">
