@@ -11,6 +11,7 @@ public static partial class FSWordHtmlCleaner
         var value = Comments().Replace(html, string.Empty);
         value = OfficeTags().Replace(value, string.Empty);
         value = OfficeAttributes().Replace(value, string.Empty);
+        value = EmptyAttributes().Replace(value, string.Empty);
         return EmptySpans().Replace(value, string.Empty).Trim();
     }
 
@@ -18,8 +19,9 @@ public static partial class FSWordHtmlCleaner
     [GeneratedRegex(@"</?(?:o|w|v|m):[^>]*>", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)] private static partial Regex OfficeTags();
 
     [GeneratedRegex(
-        @"\s(?:class|style|lang)=([""'])[^""']*\1", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
+        @"\slang=([""'])[^""']*\1|(?<=\sclass=[""'][^""']*)\s*\bMso\w*|(?<=\sstyle=[""'](?:[^""']*;)?)\s*mso-[\w-]+\s*:[^;""']*;?", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex OfficeAttributes();
+    [GeneratedRegex(@"\s(?:class|style)=([""'])\s*\1", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)] private static partial Regex EmptyAttributes();
 
     [GeneratedRegex(@"<span>\s*</span>", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)] private static partial Regex EmptySpans();
 }

@@ -134,7 +134,7 @@ public class FileComponentTests : BunitContext
     [Fact]
     public void FSHTMLEditor_sanitizes_on_the_server_and_cleans_Word_html()
     {
-        EditorAnswers("<p class=\"MsoNormal\" style=\"margin-bottom:0cm\"><span lang=\"PT-BR\">Olá</span><o:p></o:p></p><script>alert(1)</script>");
+        EditorAnswers("<p class=\"MsoNormal\" style=\"mso-margin-top-alt:auto;text-align:center\"><span lang=\"PT-BR\">Olá</span><o:p></o:p></p><script>alert(1)</script>");
         string? value = null;
         var cut = Render<FSHTMLEditor>(p => p.Add(x => x.ValorComponente, "<p onclick=\"x()\">Oi</p><img src=\"x\" onerror=\"alert(1)\">")
             .Add(x => x.ValorComponenteChanged, (string v) => value = v));
@@ -142,7 +142,11 @@ public class FileComponentTests : BunitContext
         Assert.Equal("<p>Oi</p><img src=\"x\">", cut.Find(".fs-html-preview").InnerHtml);
         cut.Find(".fs-html-editor-surface").Input("");
 
-        cut.WaitForAssertion(() => Assert.Equal("<p><span>Olá</span></p>", value));
+        cut.WaitForAssertion(() => Assert.Equal("<p style=\"text-align:center\"><span>Olá</span></p>", value));
+        cut.Find(".bi-code-slash").ParentElement!.Click();
+        cut.Find("textarea.fs-html-source").Input("<p>Oi <b");
+        cut.WaitForAssertion(() => Assert.Equal("<p>Oi &lt;b", value));
+        Assert.Equal("<p>Oi <b", cut.Find("textarea.fs-html-source").GetAttribute("value"));
     }
 
     [Fact]

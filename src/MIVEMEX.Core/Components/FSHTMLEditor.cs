@@ -280,7 +280,7 @@ protected override async Task OnAfterRenderAsync(bool firstRender)
         ValorComponente=clean;
         if(updateEditor)_clientValue=clean;
         _registeredContext?.NotifyFieldChanged(_validationField);
-        _sourceValue=clean;
+        if(updateEditor)_sourceValue=clean;
         if(!changed)return;
         await ValorComponenteChanged.InvokeAsync(clean);
         await OnClientChange.InvokeAsync(clean);
@@ -689,6 +689,7 @@ protected override Task OnDependencyStateChangedAsync()
             builder.AddAttribute(229,"hidden",!_sourceMode);
             builder.AddAttribute(230,"value",_sourceValue);
             builder.AddAttribute(231,"oninput",EventCallback.Factory.Create<ChangeEventArgs>(this,SourceChangedAsync));
+            builder.SetUpdatesAttributeName("value");
             builder.AddAttribute(232,Scope);
             builder.CloseElement();
         }
