@@ -84,7 +84,7 @@ public class FileComponentTests : BunitContext
         var cut = Render<FSFileManager>(p => p.Add(x => x.UrlBase, "/_mivemex/files/"));
 
         cut.Find(".bi-folder-plus").ParentElement!.Click();
-        cut.WaitForElement("input[id$=_new]").Change("Docs");
+        cut.WaitForElement("input[id$=_new]").Input("Docs");
         cut.Find("input[id$=_new] ~ button.btn-primary").Click();
         cut.WaitForAssertion(() => cut.Find("tbody button.btn-link").Click());
         cut.WaitForAssertion(() => Assert.Equal("Docs", cut.Find(".breadcrumb-item:last-child").TextContent));
