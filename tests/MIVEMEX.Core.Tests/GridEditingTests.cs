@@ -19,6 +19,7 @@ public sealed class Ficha
     public DateTime? Data { get; set; }
     public string? Cidade { get; set; }
     public string? Nivel { get; set; }
+    public string? Turno { get; set; }
     public string? Plano { get; set; }
     public string? Tags { get; set; }
     public string? Obs { get; set; }
@@ -46,6 +47,7 @@ public class GridEditingTests : HostContext
         new() { Name = "Data", Title = "Data", Value = f => f.Data, SetValue = (f, v) => f.Data = v as DateTime?, FieldType = FSGridFieldType.Date },
         new() { Name = "Cidade", Title = "Cidade", Value = f => f.Cidade, SetValue = (f, v) => f.Cidade = v as string, FieldType = FSGridFieldType.Select, Options = ["Natal", "Recife"] },
         new() { Name = "Nivel", Title = "Nível", Value = f => f.Nivel, SetValue = (f, v) => f.Nivel = v as string, FieldType = FSGridFieldType.SelectList, Opcoes = "Baixo;Alto", OpcoesValores = "B;A", Required = true },
+        new() { Name = "Turno", Title = "Turno", Value = f => f.Turno, SetValue = (f, v) => f.Turno = v as string, FieldType = FSGridFieldType.ButtonGroup, Options = ["Manhã", "Tarde"] },
         new() { Name = "Plano", Title = "Plano", Value = f => f.Plano, SetValue = (f, v) => f.Plano = v as string, FieldType = FSGridFieldType.CheckList,
             MultiFieldOptions = [new("P1", "Básico", new Dictionary<string, string> { ["Preço"] = "10" }), new("P2", "Pleno", new Dictionary<string, string> { ["Preço"] = "20" })] },
         new() { Name = "Tags", Title = "Tags", Value = f => f.Tags, SetValue = (f, v) => f.Tags = v as string, FieldType = FSGridFieldType.Tags },
@@ -110,6 +112,7 @@ public class GridEditingTests : HostContext
         cut.Find(Field("Data")).Change("2024-03-01");
         cut.Find(Field("Cidade")).Change("Natal");
         cut.Find(".fs-grid-option-editor input[value=A]").Change(true);
+        cut.Find(".fs-grid-option-editor input[value=Tarde]").Change(true);
         cut.FindAll(".fs-grid-multi-option tbody button")[1].Click();
         var tags = cut.FindComponent<FSTagBox>();
         tags.Find("input[role=combobox]").Input("vip");
@@ -123,8 +126,8 @@ public class GridEditingTests : HostContext
         var insert = Assert.Single(_operations);
         Assert.Equal("insert", insert.Kind);
         var f = insert.Item;
-        Assert.Equal(("Célia", 4, 2.5m, new DateTime(2024, 3, 1), "Natal", "A", "P2", "vip", "<p>Olá <b>mundo</b></p>"),
-            (f.Nome, f.Qtd, f.Valor, f.Data, f.Cidade, f.Nivel, f.Plano, f.Tags, f.Obs));
+        Assert.Equal(("Célia", 4, 2.5m, new DateTime(2024, 3, 1), "Natal", "A", "Tarde", "P2", "vip", "<p>Olá <b>mundo</b></p>"),
+            (f.Nome, f.Qtd, f.Valor, f.Data, f.Cidade, f.Nivel, f.Turno, f.Plano, f.Tags, f.Obs));
         Assert.Equal("contrato.pdf", (await _storage.ListAsync()).Single(s => s.Id == f.Anexo).Name.Split('_').Last());
         Assert.Empty(cut.FindAll(".modal"));
         Assert.Equal("Registro incluído.", cut.Find(".fs-grid-operation-message").TextContent);

@@ -197,6 +197,7 @@ public class GridLayoutTests : HostContext
         Assert.Equal(["Nome", "Cidade", "Data"], Headers(cut));
         cut.FindAll("th[data-column=Nome] .fs-grid-column-move button")[1].Click();
         Assert.Equal(["Cidade", "Nome", "Data"], Headers(cut));
+        Assert.Equal("true", cut.Find("th[data-column=Data]").GetAttribute("draggable"));
         cut.Find("th[data-column=Data]").TriggerEvent("ondragstart", new Microsoft.AspNetCore.Components.Web.DragEventArgs());
         cut.Find("th[data-column=Cidade]").TriggerEvent("ondrop", new Microsoft.AspNetCore.Components.Web.DragEventArgs());
         Assert.Equal(["Data", "Cidade", "Nome"], Headers(cut));

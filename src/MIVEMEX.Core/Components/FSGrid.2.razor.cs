@@ -752,7 +752,7 @@ public partial class FSGrid<TItem> : FSComponentBase, IDisposable
                                 __builder.AddAttribute(484, "id", HeaderId(column.Name));
                                 __builder.AddAttribute(485, "aria-sort", SortState(visualColumn));
                                 __builder.AddAttribute(486, "data-column", column.Name);
-                                __builder.AddAttribute(487, "draggable", HabilitarMoverColunas);
+                                __builder.AddAttribute(487, "draggable", HabilitarMoverColunas ? "true" : null);
                                 __builder.AddAttribute(488, "ondragstart", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.DragEventArgs>(this, () => _dragColumn = column.Name));
                                 __builder.AddEventPreventDefaultAttribute(489, "ondragover", HabilitarMoverColunas);
                                 __builder.AddAttribute(490, "ondrop", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.DragEventArgs>(this, () => DropColumnAsync(column.Name)));
@@ -1367,7 +1367,7 @@ public partial class FSGrid<TItem> : FSComponentBase, IDisposable
                         {
                             __builder2.AddContent(846, column.EditorTemplate(_editingItem!));
                         }
-                        else if (column.FieldType is FSGridFieldType.Matrix or FSGridFieldType.SelectList or FSGridFieldType.ApiSelectList)
+                        else if (column.FieldType is FSGridFieldType.Matrix or FSGridFieldType.SelectList or FSGridFieldType.ApiSelectList or FSGridFieldType.ButtonGroup)
                         {
                             __builder2.AddContent(847, OptionEditor(column, _editingItem!));
                         }
