@@ -325,9 +325,10 @@
         const input = byId(inputId);
         if (!input || pickers.has(inputId) || !window.tempusDominus || !window.tempusDominus.TempusDominus) return;
         try {
-            const picker = new window.tempusDominus.TempusDominus(input, {
+            const picker = new window.tempusDominus.TempusDominus(input.closest('.input-group') || input, {
                 stepping: minuteStep || 1,
-                display: { components: { clock: !!enableTime, hours: !!enableTime, minutes: !!enableTime, seconds: !!useSeconds } },
+                display: { components: { clock: !!enableTime, hours: !!enableTime, minutes: !!enableTime, seconds: !!useSeconds },
+                    icons: { time: 'bi bi-clock', date: 'bi bi-calendar-event', up: 'bi bi-arrow-up', down: 'bi bi-arrow-down', previous: 'bi bi-chevron-left', next: 'bi bi-chevron-right', today: 'bi bi-calendar-check', clear: 'bi bi-trash', close: 'bi bi-x-lg' } },
                 localization: Object.assign({}, messages || {}, { locale, format })
             });
             const subscription = picker.subscribe(window.tempusDominus.Namespace.events.change, event => {
