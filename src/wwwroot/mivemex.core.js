@@ -169,17 +169,15 @@
         }
         if (event.key === 'Escape') {
             if (choiceOpen(state)) { event.preventDefault(); call(state.ref, 'CloseMenuAsync', true); }
-        } else if (event.key === 'Tab') {
-            if (choiceOpen(state)) call(state.ref, 'CloseMenuAsync', false);
         } else if (onTrigger && (event.key === 'ArrowDown' || event.key === 'ArrowUp')) {
             event.preventDefault();
             call(state.ref, 'OpenMenuAsync', event.key === 'ArrowUp');
         } else if (['ArrowDown', 'ArrowUp', 'Home', 'End'].includes(event.key)) {
             const items = focusables(state.root.querySelector('[role="listbox"]'));
             const index = items.indexOf(document.activeElement);
-            if (index < 0 || items.length === 0) return;
+            if (items.length === 0 || (index < 0 && !(event.target.matches('.fs-selectbox-filter') && event.key.startsWith('Arrow')))) return;
             event.preventDefault();
-            const next = event.key === 'Home' ? 0 : event.key === 'End' ? items.length - 1
+            const next = event.key === 'Home' ? 0 : event.key === 'End' || (index < 0 && event.key === 'ArrowUp') ? items.length - 1
                 : (index + (event.key === 'ArrowDown' ? 1 : -1) + items.length) % items.length;
             items[next].focus();
         }
