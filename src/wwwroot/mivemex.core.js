@@ -651,11 +651,11 @@
             return invalid.length === 0;
         },
         gridInitializeEditors() {
-            // The modal editor renders beside the grid root, so one document listener serves every [data-fs-grid-text] input.
+            // The modal editor renders beside the grid root, so one document listener serves every [data-fs-grid-text] input (and, set up on load, every input[data-mask]).
             if (!once(document, 'gridEditors')) return;
             document.addEventListener('input', event => {
                 const input = event.target;
-                if (!input.matches || !input.matches('[data-fs-grid-text]')) return;
+                if (!input.matches || !input.matches('[data-fs-grid-text], input[data-mask]')) return;
                 let value = input.value;
                 if (input.dataset.uppercase === 'true') value = value.toUpperCase();
                 if (input.dataset.mask) value = applyMask(value, input.dataset.mask);
@@ -704,6 +704,7 @@
     };
 
     window.MIVEMEX_Core = Object.assign(window.MIVEMEX_Core || {}, core);
+    core.gridInitializeEditors();
 
     window.FSLocalizedEditors = window.FSLocalizedEditors || {
         date(input, cultureName, messages) {
