@@ -344,8 +344,16 @@
         try { entry.subscription && entry.subscription.unsubscribe && entry.subscription.unsubscribe(); entry.picker.dispose(); } catch { }
     }
 
-    /* ---------- QR code copy (no interop call: delegated) ---------- */
+    /* ---------- QR code copy and open (no interop call: delegated) ---------- */
     document.addEventListener('click', async event => {
+        const open = event.target.closest && event.target.closest('a.fs-qrcode__action[href^="data:"]');
+        if (open) {
+            event.preventDefault();
+            const url = URL.createObjectURL(await (await fetch(open.href)).blob());
+            window.open(url, '_blank', 'noopener');
+            setTimeout(() => URL.revokeObjectURL(url), 30000);
+            return;
+        }
         const button = event.target.closest && event.target.closest('[data-fs-qr-copy]');
         if (!button) return;
         let source = button.previousElementSibling, status = button.nextElementSibling;
