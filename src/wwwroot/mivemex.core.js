@@ -71,7 +71,9 @@
         set(editorId, html) {
             const el = byId(editorId);
             if (!el) return '';
-            if (el.innerHTML !== (html ?? '')) el.innerHTML = html ?? '';
+            if (el.innerHTML === (html ?? '')) return el.innerHTML;
+            el.innerHTML = html ?? '';
+            if (document.activeElement === el) document.getSelection().collapse(el, el.childNodes.length);
             return el.innerHTML;
         },
         initialize(rootId, editorId, fileInputId, allowDragImage, allowUpload, active) {
