@@ -71,7 +71,9 @@
         set(editorId, html) {
             const el = byId(editorId);
             if (!el) return '';
-            if (el.innerHTML !== (html ?? '')) el.innerHTML = html ?? '';
+            if (el.innerHTML === (html ?? '')) return el.innerHTML;
+            el.innerHTML = html ?? '';
+            if (document.activeElement === el) document.getSelection().collapse(el, el.childNodes.length);
             return el.innerHTML;
         },
         initialize(rootId, editorId, fileInputId, allowDragImage, allowUpload, active) {
@@ -169,17 +171,15 @@
         }
         if (event.key === 'Escape') {
             if (choiceOpen(state)) { event.preventDefault(); call(state.ref, 'CloseMenuAsync', true); }
-        } else if (event.key === 'Tab') {
-            if (choiceOpen(state)) call(state.ref, 'CloseMenuAsync', false);
         } else if (onTrigger && (event.key === 'ArrowDown' || event.key === 'ArrowUp')) {
             event.preventDefault();
             call(state.ref, 'OpenMenuAsync', event.key === 'ArrowUp');
         } else if (['ArrowDown', 'ArrowUp', 'Home', 'End'].includes(event.key)) {
             const items = focusables(state.root.querySelector('[role="listbox"]'));
             const index = items.indexOf(document.activeElement);
-            if (index < 0 || items.length === 0) return;
+            if (items.length === 0 || (index < 0 && !(event.target.matches('.fs-selectbox-filter') && event.key.startsWith('Arrow')))) return;
             event.preventDefault();
-            const next = event.key === 'Home' ? 0 : event.key === 'End' ? items.length - 1
+            const next = event.key === 'Home' ? 0 : event.key === 'End' || (index < 0 && event.key === 'ArrowUp') ? items.length - 1
                 : (index + (event.key === 'ArrowDown' ? 1 : -1) + items.length) % items.length;
             items[next].focus();
         }
@@ -347,8 +347,16 @@
         try { entry.subscription && entry.subscription.unsubscribe && entry.subscription.unsubscribe(); entry.picker.dispose(); } catch { }
     }
 
-    /* ---------- QR code copy (no interop call: delegated) ---------- */
+    /* ---------- QR code copy and open (no interop call: delegated) ---------- */
     document.addEventListener('click', async event => {
+        const open = event.target.closest && event.target.closest('a.fs-qrcode__action[href^="data:"]');
+        if (open) {
+            event.preventDefault();
+            const url = URL.createObjectURL(await (await fetch(open.href)).blob());
+            window.open(url, '_blank', 'noopener');
+            setTimeout(() => URL.revokeObjectURL(url), 30000);
+            return;
+        }
         const button = event.target.closest && event.target.closest('[data-fs-qr-copy]');
         if (!button) return;
         let source = button.previousElementSibling, status = button.nextElementSibling;
@@ -654,11 +662,11 @@
             return invalid.length === 0;
         },
         gridInitializeEditors() {
-            // The modal editor renders beside the grid root, so one document listener serves every [data-fs-grid-text] input.
+            // The modal editor renders beside the grid root, so one document listener serves every [data-fs-grid-text] input (and, set up on load, every input[data-mask]).
             if (!once(document, 'gridEditors')) return;
             document.addEventListener('input', event => {
                 const input = event.target;
-                if (!input.matches || !input.matches('[data-fs-grid-text]')) return;
+                if (!input.matches || !input.matches('[data-fs-grid-text], input[data-mask]')) return;
                 let value = input.value;
                 if (input.dataset.uppercase === 'true') value = value.toUpperCase();
                 if (input.dataset.mask) value = applyMask(value, input.dataset.mask);
@@ -707,6 +715,7 @@
     };
 
     window.MIVEMEX_Core = Object.assign(window.MIVEMEX_Core || {}, core);
+    core.gridInitializeEditors();
 
     window.FSLocalizedEditors = window.FSLocalizedEditors || {
         date(input, cultureName, messages) {
