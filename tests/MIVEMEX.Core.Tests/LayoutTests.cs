@@ -28,6 +28,41 @@ public class LayoutTests : HostContext
         Assert.Equal(["Jan", "Fev"], cut.FindAll(".fs-chart__legend-text").Select(item => item.TextContent));
     }
 
+    [Theory]
+    [InlineData("""[{"Mes":" Jan ","Valor":"1,5"},{"Mes":"","Valor":3}]""", null, "Jan")]
+    [InlineData(null, "1,5;3", "Item 1")]
+    public void Chart_reads_decimal_commas_and_keeps_the_values_of_spaced_or_blank_categories(string? json, string? valores, string first)
+    {
+        var cut = Render<FSChart>(p => p.Add(x => x.FonteDadosJson, json).Add(x => x.Valores, valores));
+
+        var heights = cut.FindAll("svg rect").Select(bar => double.Parse(bar.GetAttribute("height")!, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+        Assert.True(heights[0] > 0);
+        Assert.Equal(heights[1] / 2, heights[0], 2);
+        Assert.Equal([first, "Item 2"], cut.FindAll(".fs-chart__legend-text").Select(item => item.TextContent));
+    }
+
+    [Fact]
+    public void Chart_splits_a_json_element_by_its_series_alias_and_colours_uncoloured_series_from_the_palette()
+    {
+        using var json = System.Text.Json.JsonDocument.Parse("""[{"Mes":"Jan","Valor":10,"Serie":"A"},{"Mes":"Jan","Valor":5,"Serie":"B"},{"Mes":"Fev","Valor":7,"Serie":"A"}]""");
+        var cut = Render<FSChart>(p => p.Add(x => x.FonteDados, json.RootElement));
+
+        Assert.Equal(["A", "B"], cut.FindAll(".fs-chart__legend-text").Select(item => item.TextContent));
+        Assert.Equal(4, cut.FindAll("svg rect").Count);
+
+        cut = Render<FSChart>(p => p.Add(x => x.Labels, ["Jan"]).Add(x => x.Series, [new("2025", [10m]), new("2026", [8m])]));
+        Assert.Equal(2, cut.FindAll("svg rect").Select(bar => bar.GetAttribute("fill")).Distinct().Count());
+    }
+
+    [Fact]
+    public void Chart_reads_date_categories_day_first_in_the_pt_BR_culture_and_sorts_them()
+    {
+        var cut = Render<FSChart>(p => p.Add(x => x.TratarEixoXComoData, true).Add(x => x.FormatoDataEixoX, "dd/MM/yyyy")
+            .Add(x => x.LabelsTexto, "05/03/2026;01/04/2026;10/02/2026").Add(x => x.Valores, "1;2;3"));
+
+        Assert.Equal(["10/02/2026", "05/03/2026", "01/04/2026"], cut.FindAll(".fs-chart__legend-text").Select(item => item.TextContent));
+    }
+
     [Fact]
     public void Tab_click_activates_its_pane_and_reports_the_key()
     {
@@ -115,6 +150,22 @@ public class LayoutTests : HostContext
         cut.Find("[data-fs-wizard-finish]").Click();
         Assert.Equal("2 / 2", cut.Find("[data-fs-wizard-counter]").TextContent);
         Assert.True(finished);
+    }
+
+    [Fact]
+    public void Wizard_progress_width_stays_valid_css_in_a_decimal_comma_culture()
+    {
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new("pt-BR");
+        try
+        {
+            RenderFragment step = builder => builder.AddContent(0, "etapa");
+            var cut = Render<FSWizard>(p => p.Add(x => x.EtapaInicial, 1)
+                .Add(x => x.Etapas, [new("Um", step), new("Dois", step), new("Três", step), new("Quatro", step)]));
+
+            Assert.Equal("width:33.33%", cut.Find("[data-fs-wizard-progress]").GetAttribute("style"));
+        }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
     }
 
     [Fact]

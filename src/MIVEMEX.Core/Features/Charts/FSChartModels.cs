@@ -1,6 +1,6 @@
 namespace MIVEMEX.Core.Models;
 
-public sealed record FSChartSeries(string Name, IReadOnlyList<decimal> Values, string Color = "#0d6efd");
+public sealed record FSChartSeries(string Name, IReadOnlyList<decimal> Values, string? Color = null);
 public sealed record FSComboBoxItem(string Value, string Texto, bool Disabled = false);
 
 /// <summary>Leitura canônica de um valor ligado a um campo pai.</summary>

@@ -132,8 +132,8 @@ public partial class FSChart : FSComponentBase
             {
                 var name = string.IsNullOrWhiteSpace(item.Name) ? $"{SeriesText} {index + 1}" : item.Name;
                 var values = item.Values.ToList();
-                var color = SafeColor(item.Color);
-                var pointColors = Series.Count != 1 ? new List<string> { SafeColor(item.Color) } : Enumerable.Range(0, Math.Max(1, item.Values.Count)).Select(point => palette[point % palette.Count]).ToList();
+                var color = SafeColor(string.IsNullOrWhiteSpace(item.Color) ? palette[index % palette.Count] : item.Color);
+                var pointColors = Series.Count != 1 ? new List<string> { color } : Enumerable.Range(0, Math.Max(1, item.Values.Count)).Select(point => palette[point % palette.Count]).ToList();
                 return new ChartSeriesData(name, values, color, pointColors);
             }).ToList();
         }
@@ -165,12 +165,14 @@ public partial class FSChart : FSComponentBase
     private List<ChartSeriesData> BuildStructuredSeries(List<ChartDataPoint> points, List<string> labels, List<string> palette)
     {
         labels.Clear();
-        foreach (var point in points)
+        for (var position = 0; position < points.Count; position++)
         {
+            var point = points[position];
             var label = string.IsNullOrWhiteSpace(point.Category) ? $"{ItemText} {labels.Count + 1}" : point.Category.Trim();
+            points[position] = point with { Category = label };
             if (!labels.Contains(label, StringComparer.OrdinalIgnoreCase)) labels.Add(label);
         }
-        if (IsCircular || string.IsNullOrWhiteSpace(CampoSerie))
+        if (IsCircular || (string.IsNullOrWhiteSpace(CampoSerie) && points.All(point => string.IsNullOrWhiteSpace(point.SeriesName))))
         {
             var values = new List<decimal>();
             var colors = new List<string>();
@@ -227,6 +229,7 @@ public partial class FSChart : FSComponentBase
     private static void AppendRaw(List<object> target, object? source)
     {
         if (source is null) return;
+        if (source is JsonElement { ValueKind: JsonValueKind.Array } array) { foreach (var item in array.EnumerateArray()) target.Add(item); return; }
         if (source is IDictionary or JsonElement) { target.Add(source); return; }
         if (source is System.Collections.IEnumerable enumerable and not string)
         {
@@ -262,7 +265,7 @@ public partial class FSChart : FSComponentBase
         }
         if (value is decimal decimalValue) { result = decimalValue; return true; }
         var text = Text(value);
-        return decimal.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out result) || decimal.TryParse(text, NumberStyles.Any, Localizer.Culture, out result);
+        return decimal.TryParse(text, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result) || decimal.TryParse(text, NumberStyles.Any, Localizer.Culture, out result);
     }
 
     private List<ChartSeriesData> ParseSeriesText(List<string> palette)
@@ -284,7 +287,7 @@ public partial class FSChart : FSComponentBase
     {
         var values = new List<decimal>();
         foreach (var value in ParseList(source))
-            if (decimal.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out var invariant) || decimal.TryParse(value, NumberStyles.Any, Localizer.Culture, out invariant))
+            if (decimal.TryParse(value, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var invariant) || decimal.TryParse(value, NumberStyles.Any, Localizer.Culture, out invariant))
                 values.Add(invariant);
         return values;
     }
@@ -308,15 +311,15 @@ public partial class FSChart : FSComponentBase
         foreach (var item in series)
         {
             var values = parsed.Select(entry => item.Values[entry.Index]).ToList();
-            var colors = item.PointColors.Count == item.Values.Count ? parsed.Select(entry => item.PointColors[entry.Index]).ToList() : item.PointColors;
+            var colors = item.PointColors.Count == item.Values.Count ? parsed.Select(entry => item.PointColors[entry.Index]).ToList() : item.PointColors.ToList();
             item.Values.Clear(); item.Values.AddRange(values);
             item.PointColors.Clear(); item.PointColors.AddRange(colors);
         }
     }
 
     private bool TryDate(string value, out DateTime date)
-        => DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out date)
-           || DateTime.TryParse(value, Localizer.Culture, DateTimeStyles.None, out date);
+        => DateTime.TryParse(value, Localizer.Culture, DateTimeStyles.None, out date)
+           || DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out date);
 
     private string FormatAxisLabel(string value)
     {
