@@ -116,7 +116,7 @@ public class FSWizard : FSComponentBase
     private string ProgressWidth
         => EnabledSteps.Count <= 1
             ? "100%"
-            : $"{CurrentIndex * 100m / (EnabledSteps.Count - 1):0.##}%";
+            : string.Create(CultureInfo.InvariantCulture, $"{CurrentIndex * 100m / (EnabledSteps.Count - 1):0.##}%");
 
     private string PreviousButtonCss => CssClassBotaoAnterior + (CurrentIndex == 0 ? " fs-wizard__nav-hidden" : string.Empty);
 

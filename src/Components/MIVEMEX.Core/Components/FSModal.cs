@@ -188,7 +188,7 @@ public class FSModal : FSComponentBase, IAsyncDisposable
         {
             var attributes = AdditionalAttributes;
             return attributes is null ? null : attributes
-                .Where(attribute => attribute.Key is not ("id" or "class" or "style" or "aria-hidden"))
+                .Where(attribute => attribute.Key.ToLowerInvariant() is not ("id" or "class" or "style" or "aria-hidden"))
                 .ToDictionary(attribute => attribute.Key, attribute => attribute.Value, StringComparer.OrdinalIgnoreCase);
         }
     }
