@@ -61,6 +61,7 @@ public class SecurityTests
     [InlineData("/x", null, "x")]
     [InlineData("/arquivos/a b.pdf", "/api/", "/api/arquivos/a%20b.pdf")]
     [InlineData("docs/../../etc/passwd", "/api", "/api/docs/etc/passwd")]
+    [InlineData("/docs/a%20b.pdf?v=2&x=a%20b#page=3", "/api/", "/api/docs/a%20b.pdf?v=2&x=a%20b#page=3")]
     [InlineData("https://evil.example/x", null, null)]
     [InlineData("//evil.example/x", null, null)]
     [InlineData("\\\\evil.example\\x", null, null)]
