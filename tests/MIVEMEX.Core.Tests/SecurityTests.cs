@@ -43,6 +43,7 @@ public class SecurityTests
     [Theory]
     [InlineData("display:none;", "display:none;")]
     [InlineData(" Color : red ; --fs-gap:1rem", "color:red;--fs-gap:1rem;")]
+    [InlineData("display:none !important;color:red", "display:none !important;color:red;")]
     [InlineData("background:url(x);color:blue", "color:blue;")]
     [InlineData("color:red&#59;background:url(a)", "color:red;")]
     [InlineData("width:10px;}body{x:y", "width:10px;")]
