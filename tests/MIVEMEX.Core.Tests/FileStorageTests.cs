@@ -55,7 +55,7 @@ public class FileStorageTests
     [InlineData("a.pdf", "oversize")]
     public async Task The_upload_policy_refuses_the_file(string name, string content)
     {
-        var storage = TestFiles.Storage(out _, ".pdf", ".html");
+        var storage = TestFiles.Storage(out var root, ".pdf", ".html");
         var bytes = content switch
         {
             "empty" => [],
@@ -65,6 +65,7 @@ public class FileStorageTests
 
         await Assert.ThrowsAsync<InvalidDataException>(() => storage.SaveAsync(name, "application/octet-stream", new MemoryStream(bytes)));
         Assert.Empty(await storage.ListAsync());
+        Assert.Empty(Directory.Exists(root) ? Directory.GetFiles(root) : []);
     }
 
     [Fact]

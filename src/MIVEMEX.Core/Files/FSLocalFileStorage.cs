@@ -70,42 +70,51 @@ public sealed class FSLocalFileStorage: IFSFileManagerStorage
         var path = FSUploadSecurity.ResolveConfinedPath(_root, id);
         var pending = FSUploadSecurity.ResolveConfinedPath(_root, PendingFilePrefix + id + ".tmp");
         content.Position = 0;
-        await using (var destination = new FileStream(
-            pending,
-                FileMode.CreateNew,
-                FileAccess.ReadWrite,
-                FileShare.None,
-                81920,
-                FileOptions.Asynchronous
-        ))
+        // A refused or failed upload leaves no pending file behind.
+        try
         {
-            // The hard cap prevents bypassing a bad reported length with an oversized stream.
-            var buffer = new byte[81920];
-            long remaining = _policy.MaxFileSizeBytes;
-            while (true)
+            await using (var destination = new FileStream(
+                pending,
+                    FileMode.CreateNew,
+                    FileAccess.ReadWrite,
+                    FileShare.None,
+                    81920,
+                    FileOptions.Asynchronous
+            ))
             {
-                // One spare byte makes an extra read the definitive oversize signal.
-                var count = remaining >= buffer.Length ? buffer.Length : (int)remaining + 1;
-                var read = await content.ReadAsync(buffer.AsMemory(0, count), cancellationToken);
-                if (read == 0) break;
-                if (read > remaining) throw new InvalidDataException("File size is outside the configured limit.");
-                await destination.WriteAsync(buffer.AsMemory(0, read), cancellationToken);
-                remaining -= read;
+                // The hard cap prevents bypassing a bad reported length with an oversized stream.
+                var buffer = new byte[81920];
+                long remaining = _policy.MaxFileSizeBytes;
+                while (true)
+                {
+                    // One spare byte makes an extra read the definitive oversize signal.
+                    var count = remaining >= buffer.Length ? buffer.Length : (int)remaining + 1;
+                    var read = await content.ReadAsync(buffer.AsMemory(0, count), cancellationToken);
+                    if (read == 0) break;
+                    if (read > remaining) throw new InvalidDataException("File size is outside the configured limit.");
+                    await destination.WriteAsync(buffer.AsMemory(0, read), cancellationToken);
+                    remaining -= read;
+                }
+
+                if (destination.Length == 0) throw new InvalidDataException("Empty files are not allowed.");
+                destination.Position = 0;
+                if (_policy.RequireKnownSignature &&
+                    !FSUploadValidator.HasValidSignature(destination, extension))
+                    throw new InvalidDataException("File signature is invalid.");
+                await destination.FlushAsync(cancellationToken);
             }
 
-            if (destination.Length == 0) throw new InvalidDataException("Empty files are not allowed.");
-            destination.Position = 0;
-            if (_policy.RequireKnownSignature &&
-                !FSUploadValidator.HasValidSignature(destination, extension))
-                throw new InvalidDataException("File signature is invalid.");
-            await destination.FlushAsync(cancellationToken);
+            await UpdateIndexAsync(index =>
+            {
+                index.Files[id] = new FileMetadata(safeName, target);
+            }, cancellationToken);
+            File.Move(pending, path, overwrite: false);
         }
-
-        await UpdateIndexAsync(index =>
+        catch
         {
-            index.Files[id] = new FileMetadata(safeName, target);
-        }, cancellationToken);
-        File.Move(pending, path, overwrite: false);
+            File.Delete(pending);
+            throw;
+        }
         var info = new FileInfo(path);
         return new FSStoredFile(
             id,
