@@ -106,6 +106,9 @@ public sealed class FSLocalFileStorage: IFSFileManagerStorage
 
             await UpdateIndexAsync(index =>
             {
+                // The folder may have been deleted since the check above.
+                if (target.Length > 0 && !index.Directories.Contains(target))
+                    throw new IOException("Target directory does not exist.");
                 index.Files[id] = new FileMetadata(safeName, target);
             }, cancellationToken);
             File.Move(pending, path, overwrite: false);
