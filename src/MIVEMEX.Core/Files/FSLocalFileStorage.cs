@@ -281,7 +281,9 @@ public sealed class FSLocalFileStorage: IFSFileManagerStorage
             if (id.StartsWith("dir:", StringComparison.Ordinal))
             {
                 var oldPath = NormalizeDirectory(id[4..]);
-                if (!index.Directories.Contains(oldPath)) return;
+                // The stored path's casing, since the moves below match it ordinally.
+                if (!index.Directories.TryGetValue(oldPath, out var storedPath)) return;
+                oldPath = storedPath;
                 var parent = Parent(oldPath);
                 var newPath = parent.Length == 0 ? safeName : parent + "/" + safeName;
                 EnsureNameAvailable(index, parent, safeName, id);
