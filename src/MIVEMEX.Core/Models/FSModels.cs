@@ -60,7 +60,7 @@ public sealed record FSThemeSettings(
         var allowed = CoresPadrao();
         if (cores.Count > allowed.Count || cores.Any(pair =>
                 !allowed.ContainsKey(pair.Key)
-                || !System.Text.RegularExpressions.Regex.IsMatch(pair.Value ?? "", @"^#[0-9a-fA-F]{6}$")))
+                || !System.Text.RegularExpressions.Regex.IsMatch(pair.Value ?? "", @"^#[0-9a-fA-F]{6}\z")))
         {
             throw new ArgumentException("Cores devem usar nomes conhecidos e #RRGGBB.");
         }
