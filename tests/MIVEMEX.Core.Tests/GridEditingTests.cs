@@ -1,3 +1,4 @@
+using System.ComponentModel.DataAnnotations;
 using System.Globalization;
 using System.Text;
 using MIVEMEX.Core.Components;
@@ -10,11 +11,16 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace MIVEMEX.Core.Tests;
 
+public sealed class FichaForm
+{
+    [Required(ErrorMessage = "Nome do formulário obrigatório.")] public string Nome { get; set; } = "";
+}
+
 public sealed class Ficha
 {
     public string Id { get; set; } = "";
     public string Nome { get; set; } = "";
-    public int? Qtd { get; set; }
+    [Range(0, 99)] public int? Qtd { get; set; }
     public decimal? Valor { get; set; }
     public DateTime? Data { get; set; }
     public string? Cidade { get; set; }
@@ -160,6 +166,21 @@ public class GridEditingTests : HostContext
         cut.Find(".modal-footer .btn-primary").Click();
         Assert.Empty(_operations);
         Assert.Equal(error, cut.Find(".fs-grid-validation-summary li").TextContent);
+    }
+
+    [Theory]
+    [InlineData("Ana", null)]
+    [InlineData("", "Nome do formulário obrigatório.")]
+    public void Editor_validates_the_host_form_model_instead_of_the_row(string formNome, string? error)
+    {
+        EditorIsValid(true);
+        var cut = Grid(p => p.Add(x => x.HabilitarEditar, true).Add(x => x.EditorEditContextFactory, _ => new EditContext(new FichaForm { Nome = formNome })));
+        cut.Find("tbody tr[aria-label^=Ana] .fs-grid-edit-cell button").Click();
+        cut.Find($"#{cut.Find(".fs-grid").Id}_Field_Qtd").Change("500");
+        cut.Find(".modal-footer .btn-primary").Click();
+        if (error is null) Assert.Equal(("update", 500), (_operations.Single().Kind, _operations.Single().Item.Qtd));
+        else Assert.Equal([error], cut.FindAll(".fs-grid-validation-summary li").Select(li => li.TextContent));
+        Assert.Equal(error is null ? (1, 0) : (0, 1), (_operations.Count, cut.FindAll(".modal-footer").Count));
     }
 
     [Theory, InlineData(false), InlineData(true)]

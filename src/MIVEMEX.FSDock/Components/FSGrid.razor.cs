@@ -317,7 +317,8 @@ public partial class FSGrid<TItem> : FSComponentBase, IDisposable
                 _editorErrors.Add(column.Title + ": " + LocalizedText("grid.invalid_field", "Valor obrigatório ou fora dos limites permitidos."));
 
             var results = new List<ValidationResult>();
-            Validator.TryValidateObject(_editingItem, new ValidationContext(_editingItem), results, validateAllProperties: true);
+            var model = _editorContext?.Model ?? _editingItem;
+            Validator.TryValidateObject(model, new ValidationContext(model), results, validateAllProperties: true);
             _editorErrors.AddRange(results.Select(result => result.ErrorMessage ?? LocalizedText("common.required", "Campo obrigatório.")));
 
             if (_editorContext?.Validate() == false)
