@@ -159,6 +159,9 @@ public class FSMenu : FSComponentBase
     /// <summary>Caminho canônico usado na comparação case-insensitive do Core.</summary>
     private string _activePath = string.Empty;
 
+    /// <summary>Passagem de filtragem mais recente; uma passagem anterior ainda pendente é descartada.</summary>
+    private int _filterPass;
+
     [Inject] private IFSLocalizer Localizer { get; set; } = null!;
     [Inject] private IFSAuthorizationEvaluator AuthorizationEvaluator { get; set; } = null!;
     [Inject] private AuthenticationStateProvider AuthenticationStateProvider { get; set; } = null!;
@@ -257,10 +260,13 @@ public class FSMenu : FSComponentBase
 
     protected override async Task OnParametersSetAsync()
     {
+        var pass = ++_filterPass;
         var state = await AuthenticationStateProvider.GetAuthenticationStateAsync();
+        if (pass != _filterPass) return;
         _activeItems.Clear();
         _activePath = NormalizePath(ActiveUrl);
-        _visibleItems = await FilterAsync(Itens, state.User, new HashSet<FSMenuEntry>(ReferenceEqualityComparer.Instance));
+        var visible = await FilterAsync(Itens, state.User, new HashSet<FSMenuEntry>(ReferenceEqualityComparer.Instance));
+        if (pass == _filterPass) _visibleItems = visible;
     }
 
     private async Task<IReadOnlyList<FSMenuEntry>> FilterAsync(IReadOnlyList<FSMenuEntry> entries, ClaimsPrincipal? user, HashSet<FSMenuEntry> ancestors)
@@ -307,7 +313,7 @@ public class FSMenu : FSComponentBase
     }
 
     /// <summary>
-    /// Remove fragmento, consulta, base da origem e barra final sem exigir resposta HTTP.
+    /// Remove fragmento, consulta, base da origem e barras inicial e final sem exigir resposta HTTP.
     /// </summary>
     private static string NormalizePath(string? value)
     {
@@ -328,7 +334,7 @@ public class FSMenu : FSComponentBase
             raw = raw[..marker];
         }
 
-        return raw.Replace('\\', '/').TrimEnd('/').ToLowerInvariant();
+        return raw.Replace('\\', '/').Trim('/').ToLowerInvariant();
     }
 
     private static string SafeUrl(string value)
@@ -362,8 +368,8 @@ public class FSMenu : FSComponentBase
 
     private static string Css(string? value) => string.IsNullOrWhiteSpace(value) ? string.Empty : " " + value.Trim();
 
-    private static string ItemKey(FSMenuEntry item, int level)
-        => !string.IsNullOrWhiteSpace(item.IDItem) ? item.IDItem! : $"{level}_{item.Text}";
+    private static string ItemKey(FSMenuEntry item, int level, string parent)
+        => !string.IsNullOrWhiteSpace(item.IDItem) ? item.IDItem! : $"{parent}/{level}_{item.Text}";
 
     private RenderFragment HorizontalItem(FSMenuEntry item, int level) => builder =>
     {
@@ -395,7 +401,7 @@ public class FSMenu : FSComponentBase
         builder.CloseElement();
     };
 
-    private RenderFragment VerticalItem(FSMenuEntry item, int level) => builder =>
+    private RenderFragment VerticalItem(FSMenuEntry item, int level, string parent = "") => builder =>
     {
         if (item.Divisor)
         {
@@ -410,7 +416,7 @@ public class FSMenu : FSComponentBase
 
         var children = item.Children ?? Array.Empty<FSMenuEntry>();
         var active = IsActive(item);
-        var key = ItemKey(item, level);
+        var key = ItemKey(item, level, parent);
         builder.OpenElement(4, "li"); builder.AddAttribute(5, "class", "nav-item fs-menu-item" + (active ? " active" : string.Empty) + Css(item.CssClass) + Css(ItemCssClass));
         builder.AddContent(6, Link(item, "nav-link", children.Count > 0, active, key));
         if (children.Count > 0)
@@ -423,7 +429,7 @@ public class FSMenu : FSComponentBase
             builder.CloseElement();
             builder.OpenElement(14, "ul"); builder.AddAttribute(15, "class", "nav flex-column fs-menu-children");
             if (IsCollapsed(item, key)) builder.AddAttribute(16, "hidden", true);
-            foreach (var child in children) builder.AddContent(17, VerticalItem(child, level + 1));
+            foreach (var child in children) builder.AddContent(17, VerticalItem(child, level + 1, key));
             builder.CloseElement();
         }
         builder.CloseElement();
