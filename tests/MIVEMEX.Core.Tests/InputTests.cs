@@ -1,7 +1,10 @@
 using System.Globalization;
 using MIVEMEX.Core.Components;
+using MIVEMEX.Core.Forms;
 using MIVEMEX.Core.Localization;
 using MIVEMEX.Core.Models;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace MIVEMEX.Core.Tests;
@@ -278,6 +281,26 @@ public class InputTests : BunitContext
         cut.Find("form").Submit();
         Assert.Empty(cut.FindAll(".validation-message"));
         Assert.True(cut.Instance.Enviado);
+    }
+
+    [Fact]
+    public void FormValidation_without_Owner_or_Expression_reports_its_error_to_the_EditForm()
+    {
+        var enviado = false;
+        var cut = Render<EditForm>(p => p.Add(x => x.Model, new object()).Add(x => x.OnValidSubmit, () => enviado = true)
+            .Add(x => x.ChildContent, (RenderFragment<EditContext>)(_ => builder =>
+            {
+                builder.OpenComponent<FSFormValidation>(0);
+                builder.AddComponentParameter(1, nameof(FSFormValidation.Error), "Informe o nome.");
+                builder.CloseComponent();
+                builder.OpenComponent<ValidationSummary>(2);
+                builder.CloseComponent();
+            })));
+
+        cut.Find("form").Submit();
+
+        Assert.Equal(["Informe o nome."], cut.FindAll(".validation-message").Select(m => m.TextContent));
+        Assert.False(enviado);
     }
 
     [Fact]

@@ -28,7 +28,7 @@ public sealed class FSFormValidation : ComponentBase, IDisposable
 
     protected override void OnParametersSet()
     {
-        FieldIdentifier field = Expression == null ? new(Owner!, FieldName) : FieldIdentifier.Create(System.Linq.Expressions.Expression.Lambda<Func<object?>>(System.Linq.Expressions.Expression.Convert(Expression.Body, typeof(object)), Expression.Parameters));
+        FieldIdentifier field = Expression == null ? new(Owner ?? this, FieldName) : FieldIdentifier.Create(System.Linq.Expressions.Expression.Lambda<Func<object?>>(System.Linq.Expressions.Expression.Convert(Expression.Body, typeof(object)), Expression.Parameters));
         if (!ReferenceEquals(Context, _context) || !field.Equals(_field))
         {
             Dispose(); _context = Context; _field = field; _initialized = false;
