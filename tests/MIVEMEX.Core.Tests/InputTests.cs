@@ -46,6 +46,10 @@ public class InputTests : BunitContext
         Assert.Equal("linha 1\nlinha 2", value);
         Assert.Contains("is-valid", cut.Find("textarea").ClassName);
         Assert.Equal("Válido.", cut.Find("#TA_3_Feedback").TextContent);
+
+        // The parent replacing the text after typing is shown through the textarea's value, as the browser reads it.
+        cut.Render(p => p.Add(x => x.ValorComponente, "novo"));
+        Assert.Equal("novo", cut.Find("textarea").GetAttribute("value"));
     }
 
     [Fact]

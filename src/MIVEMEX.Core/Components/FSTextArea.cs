@@ -111,7 +111,7 @@ public class FSTextArea : FSComponentBase
             content.AddAttribute(40, "data-val-required", RequiredAttribute);
             content.AddAttribute(41, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, HandleInput));
             content.AddMultipleAttributes(42, SafeAdditionalAttributes);
-            content.AddContent(43, ValorComponente);
+            content.AddAttribute(43, "value", ValorComponente);
             content.CloseElement();
             if (Obrigatoria)
             {
