@@ -168,6 +168,11 @@ public class InputTests : BunitContext
         Assert.Equal("Não", value);
         Assert.True(cut.FindAll("input[type=radio]")[1].HasAttribute("checked"));
         Assert.False(cut.FindAll("input[type=radio]")[0].HasAttribute("checked"));
+
+        // A parent bound to ValorComponente alone changes it after the pick.
+        cut.Render(p => p.Add(x => x.ValorComponente, "Sim"));
+        Assert.True(cut.FindAll("input[type=radio]")[0].HasAttribute("checked"));
+        Assert.False(cut.FindAll("input[type=radio]")[1].HasAttribute("checked"));
     }
 
     [Fact]

@@ -204,6 +204,17 @@ __builder2.OpenElement(49, "label");
         string.Concat(value.Select(character =>
             char.IsLetterOrDigit(character) || character is '-' or '_' ? character : '_'));
 
+    public override Task SetParametersAsync(ParameterView parameters)
+    {
+        // A selection sets both names locally; the one the parent does not pass must not hide the one it does.
+        if (parameters.TryGetValue<string?>(nameof(ValoresComponente), out _))
+            ValorComponente = null;
+        else if (parameters.TryGetValue<string?>(nameof(ValorComponente), out _))
+            ValoresComponente = null;
+
+        return base.SetParametersAsync(parameters);
+    }
+
     private async Task SelectAsync(string? value)
     {
         if (!DependencyActive || ResolvedOptions.All(option => option.Disabled ||
