@@ -86,11 +86,11 @@ namespace MIVEMEX.Core.Components
 
         private bool HasValue => !string.IsNullOrWhiteSpace(DisplayValue);
 
-        private string InputCssClass => $"form-control{(_touched && Obrigatoria ? (HasValue ? " is-valid" : " is-invalid") : string.Empty)}";
+        private string InputCssClass => $"form-control{(_touched && Obrigatoria ? (FormValidationError is null ? " is-valid" : " is-invalid") : string.Empty)}";
 
-        private string FeedbackCssClass => _touched && HasValue ? "valid-feedback" : "invalid-feedback";
+        private string FeedbackCssClass => _touched && FormValidationError is null ? "valid-feedback" : "invalid-feedback";
 
-        private string FeedbackText => !_touched || !HasValue ? Localizer["common.required"] : Localizer.Get("common.valid", "Válido.");
+        private string FeedbackText => !_touched ? Localizer["common.required"] : FormValidationError ?? Localizer.Get("common.valid", "Válido.");
 
         public FSCalendario()
         {
