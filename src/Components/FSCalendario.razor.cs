@@ -195,6 +195,19 @@ namespace MIVEMEX.Core.Components
             }
         }
 
+        public override Task SetParametersAsync(ParameterView parameters)
+        {
+            // The typed text stays shown only while it still stands for the date the parent passes.
+            if (!parameters.TryGetValue<string?>(nameof(ValoresComponente), out _)
+                && parameters.TryGetValue<DateOnly?>(nameof(ValorComponente), out var valor)
+                && valor != TryParse(ValoresComponente))
+            {
+                ValoresComponente = null;
+            }
+
+            return base.SetParametersAsync(parameters);
+        }
+
         private async Task HandleChange(ChangeEventArgs args)
         {
             if (!DependencyActive)

@@ -256,6 +256,10 @@ public class InputTests : BunitContext
 
         Assert.Equal(new DateOnly(2024, 12, 25), value);
         Assert.Equal("25/12/2024", cut.Find("#dataInput_nasc").GetAttribute("value"));
+
+        // A parent bound to ValorComponente alone clears it after the pick.
+        cut.Render(p => p.Add(x => x.ValorComponente, (DateOnly?)null));
+        Assert.Equal("", cut.Find("#dataInput_nasc").GetAttribute("value"));
     }
 
     [Fact]
