@@ -86,11 +86,11 @@ namespace MIVEMEX.Core.Components
 
         private bool HasValue => !string.IsNullOrWhiteSpace(DisplayValue);
 
-        private string InputCssClass => $"form-control{(_touched && Obrigatoria ? (HasValue ? " is-valid" : " is-invalid") : string.Empty)}";
+        private string InputCssClass => $"form-control{(_touched && Obrigatoria ? (FormValidationError is null ? " is-valid" : " is-invalid") : string.Empty)}";
 
-        private string FeedbackCssClass => _touched && HasValue ? "valid-feedback" : "invalid-feedback";
+        private string FeedbackCssClass => _touched && FormValidationError is null ? "valid-feedback" : "invalid-feedback";
 
-        private string FeedbackText => !_touched || !HasValue ? Localizer["common.required"] : Localizer.Get("common.valid", "Válido.");
+        private string FeedbackText => !_touched ? Localizer["common.required"] : FormValidationError ?? Localizer.Get("common.valid", "Válido.");
 
         public FSCalendario()
         {
@@ -193,6 +193,19 @@ namespace MIVEMEX.Core.Components
                 await JS.InvokeVoidAsync("MIVEMEX_Core.calendarInitialize", InputId, Locale, DateFormat, FSDatePickerLocalization.Messages(Localizer));
                 _clientInitialized = true;
             }
+        }
+
+        public override Task SetParametersAsync(ParameterView parameters)
+        {
+            // The typed text stays shown only while it still stands for the date the parent passes.
+            if (!parameters.TryGetValue<string?>(nameof(ValoresComponente), out _)
+                && parameters.TryGetValue<DateOnly?>(nameof(ValorComponente), out var valor)
+                && valor != TryParse(ValoresComponente))
+            {
+                ValoresComponente = null;
+            }
+
+            return base.SetParametersAsync(parameters);
         }
 
         private async Task HandleChange(ChangeEventArgs args)

@@ -1,7 +1,10 @@
 using System.Globalization;
 using MIVEMEX.Core.Components;
+using MIVEMEX.Core.Forms;
 using MIVEMEX.Core.Localization;
 using MIVEMEX.Core.Models;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace MIVEMEX.Core.Tests;
@@ -43,6 +46,10 @@ public class InputTests : BunitContext
         Assert.Equal("linha 1\nlinha 2", value);
         Assert.Contains("is-valid", cut.Find("textarea").ClassName);
         Assert.Equal("Válido.", cut.Find("#TA_3_Feedback").TextContent);
+
+        // The parent replacing the text after typing is shown through the textarea's value, as the browser reads it.
+        cut.Render(p => p.Add(x => x.ValorComponente, "novo"));
+        Assert.Equal("novo", cut.Find("textarea").GetAttribute("value"));
     }
 
     [Fact]
@@ -161,6 +168,11 @@ public class InputTests : BunitContext
         Assert.Equal("Não", value);
         Assert.True(cut.FindAll("input[type=radio]")[1].HasAttribute("checked"));
         Assert.False(cut.FindAll("input[type=radio]")[0].HasAttribute("checked"));
+
+        // A parent bound to ValorComponente alone changes it after the pick.
+        cut.Render(p => p.Add(x => x.ValorComponente, "Sim"));
+        Assert.True(cut.FindAll("input[type=radio]")[0].HasAttribute("checked"));
+        Assert.False(cut.FindAll("input[type=radio]")[1].HasAttribute("checked"));
     }
 
     [Fact]
@@ -244,6 +256,10 @@ public class InputTests : BunitContext
 
         Assert.Equal(new DateOnly(2024, 12, 25), value);
         Assert.Equal("25/12/2024", cut.Find("#dataInput_nasc").GetAttribute("value"));
+
+        // A parent bound to ValorComponente alone clears it after the pick.
+        cut.Render(p => p.Add(x => x.ValorComponente, (DateOnly?)null));
+        Assert.Equal("", cut.Find("#dataInput_nasc").GetAttribute("value"));
     }
 
     [Fact]
@@ -278,6 +294,26 @@ public class InputTests : BunitContext
         cut.Find("form").Submit();
         Assert.Empty(cut.FindAll(".validation-message"));
         Assert.True(cut.Instance.Enviado);
+    }
+
+    [Fact]
+    public void FormValidation_without_Owner_or_Expression_reports_its_error_to_the_EditForm()
+    {
+        var enviado = false;
+        var cut = Render<EditForm>(p => p.Add(x => x.Model, new object()).Add(x => x.OnValidSubmit, () => enviado = true)
+            .Add(x => x.ChildContent, (RenderFragment<EditContext>)(_ => builder =>
+            {
+                builder.OpenComponent<FSFormValidation>(0);
+                builder.AddComponentParameter(1, nameof(FSFormValidation.Error), "Informe o nome.");
+                builder.CloseComponent();
+                builder.OpenComponent<ValidationSummary>(2);
+                builder.CloseComponent();
+            })));
+
+        cut.Find("form").Submit();
+
+        Assert.Equal(["Informe o nome."], cut.FindAll(".validation-message").Select(m => m.TextContent));
+        Assert.False(enviado);
     }
 
     [Fact]
