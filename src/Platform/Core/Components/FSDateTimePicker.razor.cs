@@ -162,11 +162,11 @@ public class FSDateTimePicker : FSComponentBase, IAsyncDisposable
 
 	private bool HasValue => !string.IsNullOrWhiteSpace(DisplayValue);
 
-	private string InputCssClass => "form-control" + (_touched && Obrigatoria ? HasValue ? " is-valid" : " is-invalid" : string.Empty);
+	private string InputCssClass => "form-control" + (_touched && Obrigatoria ? FormValidationError is null ? " is-valid" : " is-invalid" : string.Empty);
 
-	private string FeedbackCssClass => _touched && HasValue ? "valid-feedback" : "invalid-feedback";
+	private string FeedbackCssClass => _touched && FormValidationError is null ? "valid-feedback" : "invalid-feedback";
 
-	private string FeedbackText => _touched && HasValue ? Localizer.Get("common.valid", "Valido.") : Localizer["common.required"];
+	private string FeedbackText => !_touched ? Localizer["common.required"] : FormValidationError ?? Localizer.Get("common.valid", "Valido.");
 
 	protected override async Task OnAfterRenderAsync(bool firstRender)
 	{
