@@ -180,7 +180,7 @@ public static class FSWizardModels
 
         if (subtitulos?.Any(value => value?.Length > 200) == true
             || icones?.Any(value => !string.IsNullOrWhiteSpace(value)
-                && !System.Text.RegularExpressions.Regex.IsMatch(value, "^bi bi-[a-z0-9-]{1,64}$")) == true)
+                && !System.Text.RegularExpressions.Regex.IsMatch(value, @"^bi bi-[a-z0-9-]{1,64}\z")) == true)
         {
             throw new ArgumentException("Subtitulo deve ter ate 200 caracteres e icone deve usar bi bi-nome.");
         }
