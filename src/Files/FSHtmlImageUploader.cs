@@ -45,7 +45,7 @@ public sealed class FSHtmlImageUploader
             !(mime=="image/jpeg"&&contentType.Equals("image/jpg",StringComparison.OrdinalIgnoreCase)) &&
             !(mime=="image/bmp"&&contentType.Equals("image/x-ms-bmp",StringComparison.OrdinalIgnoreCase)))
             throw new InvalidDataException("Image media type does not match its extension.");
-        var validated=new MemoryStream();await using(validated){
+        await using var validated=new MemoryStream();
         content.Position=0;var buffer=new byte[81920];long maximum=policy.MaxFileSizeBytes;
         while(true){
             long remaining=maximum-validated.Length;int request=remaining>=buffer.Length?buffer.Length:(int)remaining+1;
@@ -71,12 +71,11 @@ public sealed class FSHtmlImageUploader
             }
             catch(IOException) when(allowFallback && policy.AllowBase64Fallback && policy.AllowInlineImages)
             {
-                var fallback=await DataUrlAsync(validated,mime,cancellationToken);return new(fallback,false,true);
+                return new(await DataUrlAsync(validated,mime,cancellationToken),false,true);
             }
         }
         if(!policy.AllowInlineImages)throw new InvalidDataException("Inline images are disabled by the host.");
-        var dataUrl=await DataUrlAsync(validated,mime,cancellationToken);return new(dataUrl,false,false);
-        }
+        return new(await DataUrlAsync(validated,mime,cancellationToken),false,false);
     }
     private static async Task<string> DataUrlAsync(Stream content,string mime,CancellationToken cancellationToken)
     {

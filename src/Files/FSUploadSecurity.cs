@@ -54,8 +54,7 @@ public static class FSUploadSecurity
 
     public static string CreateOpaqueFileId(string extension)
     {
-        var normalized = NormalizeExtension(extension);
-        return Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant() + normalized;
+        return Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant() + NormalizeExtension(extension);
     }
 
     public static string NormalizeExtension(string extension)
