@@ -32,14 +32,14 @@ public static class FSAuthenticationEvents
         string withoutFragment = fragment < 0 ? target : target[..fragment];
         int query = withoutFragment.IndexOf('?');
         string path = query < 0 ? withoutFragment : withoutFragment[..query];
-        QueryString query2 = QueryString.Empty;
+        QueryString keptQuery = QueryString.Empty;
         if (query >= 0)
             foreach (KeyValuePair<string, Microsoft.Extensions.Primitives.StringValues> item in
                      QueryHelpers.ParseQuery(withoutFragment[query..]))
                 if (item.Key != "mivemexLogin")
                     foreach (string? value in item.Value)
-                        query2 = query2.Add(item.Key, value ?? "");
-        return path + (id is null ? query2 : query2.Add("mivemexLogin", id)) + suffix;
+                        keptQuery = keptQuery.Add(item.Key, value ?? "");
+        return path + (id is null ? keptQuery : keptQuery.Add("mivemexLogin", id)) + suffix;
     }
     public static T UseMIVEMEXResultCallbacks<T>(this T options) where T : RemoteAuthenticationOptions
     {
@@ -55,7 +55,7 @@ public static class FSAuthenticationEvents
             string? subjectClaim = principal?.FindFirst(ClaimTypes.NameIdentifier)?.Value ??
                 principal?.FindFirst("sub")?.Value;
             FSLoginSocialResult result = new(true, context.Scheme.Name,
-                int.TryParse(subjectClaim, out int trustId) ? trustId : 0,
+                int.TryParse(subjectClaim, out int userId) ? userId : 0,
                 principal?.FindFirst(ClaimTypes.Email)?.Value, principal?.Identity?.Name, null)
             { SubjectId = subjectClaim };
             string? target = Finish(context.HttpContext, context.Properties, context.Scheme.Name, result);

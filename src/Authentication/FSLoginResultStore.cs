@@ -97,9 +97,9 @@ public sealed class FSLoginResultStore
         lock (gate)
         {
             Prune();
-            if (!deliveries.TryGetValue(ticket, out var d) || d.Key != key) return null;
+            if (!deliveries.TryGetValue(ticket, out var delivery) || delivery.Key != key) return null;
             deliveries.Remove(ticket);
-            return new(d.Result, d.RedirectUrl);
+            return new(delivery.Result, delivery.RedirectUrl);
         }
     }
 }
