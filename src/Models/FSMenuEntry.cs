@@ -2,7 +2,7 @@ using System.ComponentModel;
 
 namespace MIVEMEX.Core.Models;
 
-/// <summary>Item do FSMenuView.</summary>
+/// <summary>Item do FSMenu.</summary>
 public sealed record FSMenuEntry
 {
     public FSMenuEntry(

@@ -1,5 +1,3 @@
-using MIVEMEX.Core.Notifications;
-
 namespace MIVEMEX.Core.Notifications;
 
 /// <summary>Mensagem transitória exibida pelo componente visual de toasts.</summary>
