@@ -37,7 +37,7 @@ public class FSMultiSelectBox : FSComponentBase
     }
 
     private string ComponentToken => ResolveComponentToken();
-    private new string ContainerId => $"componente_{ComponentToken}";
+    private string ContainerId => $"componente_{ComponentToken}";
     private string SelectId => $"{EffectiveId}_multiselect";
     private string FeedbackId => $"{SelectId}_Feedback";
     private string? FeedbackReference => Obrigatoria ? FeedbackId : null;
