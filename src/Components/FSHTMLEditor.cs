@@ -411,13 +411,13 @@ protected override Task OnDependencyStateChangedAsync()
         builder.AddAttribute(22,"id",RootId);
         builder.AddAttribute(23,"class",RootCssClass);
         builder.AddAttribute(24,"data-required",Obrigatoria.ToString().ToLowerInvariant());
-        builder.AddAttribute(25,"data-max-length",(object)MaxLength);
+        builder.AddAttribute(25,"data-max-length",MaxLength);
         builder.AddAttribute(26,"data-allow-source",AllowSource.ToString().ToLowerInvariant());
         builder.AddAttribute(27,"data-allow-upload",PermitirUploadImagem.ToString().ToLowerInvariant());
         builder.AddAttribute(28,"data-upload-mode",UsarUploadServidor?"server":"inline");
         builder.AddAttribute(29,"data-upload-folder",PastaUploadImagem);
         builder.AddAttribute(30,"data-upload-prefix",PrefixoImagem);
-        builder.AddAttribute(31,"data-upload-max-kb",(object)TamanhoMaximoUploadKB);
+        builder.AddAttribute(31,"data-upload-max-kb",TamanhoMaximoUploadKB);
         builder.AddAttribute(32,"data-upload-extensions",string.Join(';',AllowedImageExtensions));
         builder.AddAttribute(33,"data-upload-fallback",EffectiveImageFallback.ToString().ToLowerInvariant());
         builder.AddAttribute(34,"data-clean-word",LimparHtmlWord.ToString().ToLowerInvariant());

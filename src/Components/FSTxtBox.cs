@@ -24,10 +24,10 @@ public class FSTxtBox : FSComponentBase
     protected override void BuildRenderTree(RenderTreeBuilder __builder)
     {
         __builder.OpenComponent<FSFormValidation>(0);
-        __builder.AddComponentParameter(1, "Owner", (object)this);
+        __builder.AddComponentParameter(1, "Owner", this);
         __builder.AddComponentParameter(2, "FieldName", "ValorComponente");
         __builder.AddComponentParameter(3, "Expression", (LambdaExpression?)ValorComponenteExpression);
-        __builder.AddComponentParameter(4, "Value", (object?)ValorComponente);
+        __builder.AddComponentParameter(4, "Value", ValorComponente);
         __builder.AddComponentParameter(5, "Error", FormValidationError);
         __builder.AddComponentParameter(6, "Active", DependencyActive);
         __builder.CloseComponent();
@@ -62,7 +62,7 @@ public class FSTxtBox : FSComponentBase
             __builder2.AddAttribute(34, "value", ValorComponente);
             __builder2.AddAttribute(35, "data-toggle-ids", ComponenteFilho);
             __builder2.AddAttribute(36, "placeholder", Placeholder);
-            __builder2.AddAttribute(37, "maxlength", (object?)MaximumLength);
+            __builder2.AddAttribute(37, "maxlength", MaximumLength);
             __builder2.AddAttribute(38, "pattern", Pattern);
             __builder2.AddAttribute(39, "inputmode", InputMode);
             __builder2.AddAttribute(40, "data-mask", ResolvedMask);
