@@ -113,8 +113,7 @@ public class FSDependencyValidator : FSComponentBase
         var missing = await JS.InvokeAsync<string[]>("MIVEMEX_Core.dependencies", VerificarBootstrapJs, VerificarBootstrapIcons, VerificarTempusDominus);
         _missing = missing ?? Array.Empty<string>();
         _validated = true;
-        var result = new FSDependencyValidationResult(_missing.Count == 0, _missing);
-        await OnClientValidated.InvokeAsync(result);
+        await OnClientValidated.InvokeAsync(new FSDependencyValidationResult(_missing.Count == 0, _missing));
         await OnValidated.InvokeAsync(_missing);
         StateHasChanged();
     }

@@ -250,8 +250,7 @@ protected override async Task OnAfterRenderAsync(bool firstRender)
             await using var stream=file.OpenReadStream(maximum);
             await using var buffer=new MemoryStream();
             await stream.CopyToAsync(buffer);
-            var uploader=new FSHtmlImageUploader(Storage,ImagePolicy);
-            var result=await uploader.UploadAsync(file.Name,file.ContentType,buffer,UsarUploadServidor,AceitarBase64ComoFallback,BasePathArquivos,PrefixoImagem);
+            var result=await new FSHtmlImageUploader(Storage,ImagePolicy).UploadAsync(file.Name,file.ContentType,buffer,UsarUploadServidor,AceitarBase64ComoFallback,BasePathArquivos,PrefixoImagem);
             _status=Localizer[result.UsedFallback?"htmleditor.image_fallback":result.Stored?"htmleditor.image_stored":"htmleditor.image_inserted"];
             var current=await JS.InvokeAsync<string>("MIVEMEX_Core.htmlEditor.insertImage",EditorId,result.Url,file.Name);
             await UpdateAsync(current);

@@ -177,8 +177,7 @@ namespace MIVEMEX.Core.Components
                 return null;
             }
 
-            var normalized = PermitirDecimal ? value.Value : decimal.Truncate(value.Value);
-            return normalized.ToString(CultureInfo.InvariantCulture);
+            return (PermitirDecimal ? value.Value : decimal.Truncate(value.Value)).ToString(CultureInfo.InvariantCulture);
         }
 
         private async Task HandleChange(ChangeEventArgs args)

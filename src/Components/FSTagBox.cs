@@ -339,8 +339,7 @@ public class FSTagBox : FSComponentBase, IDisposable, IAsyncDisposable
         }
         else
         {
-            var keyArgs = new KeyboardEventArgs { Key = key };
-            await HandleKeyDown(keyArgs);
+            await HandleKeyDown(new KeyboardEventArgs { Key = key });
         }
         await InvokeAsync(StateHasChanged);
     }
@@ -480,8 +479,7 @@ public class FSTagBox : FSComponentBase, IDisposable, IAsyncDisposable
         if (!DependencyActive) return;
         if (args.Key == "Backspace" && string.IsNullOrEmpty(_input) && ValoresComponente.Count > 0)
         {
-            var lastValue = ValoresComponente.Last();
-            await RemoveAsync(lastValue);
+            await RemoveAsync(ValoresComponente.Last());
             return;
         }
 
