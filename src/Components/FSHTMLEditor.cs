@@ -250,8 +250,7 @@ protected override async Task OnAfterRenderAsync(bool firstRender)
             await using var stream=file.OpenReadStream(maximum);
             await using var buffer=new MemoryStream();
             await stream.CopyToAsync(buffer);
-            var uploader=new FSHtmlImageUploader(Storage,ImagePolicy);
-            var result=await uploader.UploadAsync(file.Name,file.ContentType,buffer,UsarUploadServidor,AceitarBase64ComoFallback,BasePathArquivos,PrefixoImagem);
+            var result=await new FSHtmlImageUploader(Storage,ImagePolicy).UploadAsync(file.Name,file.ContentType,buffer,UsarUploadServidor,AceitarBase64ComoFallback,BasePathArquivos,PrefixoImagem);
             _status=Localizer[result.UsedFallback?"htmleditor.image_fallback":result.Stored?"htmleditor.image_stored":"htmleditor.image_inserted"];
             var current=await JS.InvokeAsync<string>("MIVEMEX_Core.htmlEditor.insertImage",EditorId,result.Url,file.Name);
             await UpdateAsync(current);
@@ -411,13 +410,13 @@ protected override Task OnDependencyStateChangedAsync()
         builder.AddAttribute(22,"id",RootId);
         builder.AddAttribute(23,"class",RootCssClass);
         builder.AddAttribute(24,"data-required",Obrigatoria.ToString().ToLowerInvariant());
-        builder.AddAttribute(25,"data-max-length",(object)MaxLength);
+        builder.AddAttribute(25,"data-max-length",MaxLength);
         builder.AddAttribute(26,"data-allow-source",AllowSource.ToString().ToLowerInvariant());
         builder.AddAttribute(27,"data-allow-upload",PermitirUploadImagem.ToString().ToLowerInvariant());
         builder.AddAttribute(28,"data-upload-mode",UsarUploadServidor?"server":"inline");
         builder.AddAttribute(29,"data-upload-folder",PastaUploadImagem);
         builder.AddAttribute(30,"data-upload-prefix",PrefixoImagem);
-        builder.AddAttribute(31,"data-upload-max-kb",(object)TamanhoMaximoUploadKB);
+        builder.AddAttribute(31,"data-upload-max-kb",TamanhoMaximoUploadKB);
         builder.AddAttribute(32,"data-upload-extensions",string.Join(';',AllowedImageExtensions));
         builder.AddAttribute(33,"data-upload-fallback",EffectiveImageFallback.ToString().ToLowerInvariant());
         builder.AddAttribute(34,"data-clean-word",LimparHtmlWord.ToString().ToLowerInvariant());
