@@ -21,14 +21,14 @@ public class FSToastHost : ComponentBase, IDisposable
         foreach (var message in _messages)
         {
             __builder.OpenComponent<FSToast>(5);
-            __builder.AddComponentParameter(6, "Titulo", (string)(message.Title));
-            __builder.AddComponentParameter(7, "Mensagem", (string)(message.Message));
-            __builder.AddComponentParameter(8, "Tipo", (string)(message.Type));
-            __builder.AddComponentParameter(9, "MostrarBotaoFechar", (bool)(message.Dismissible));
-            __builder.AddComponentParameter(10, "Autohide", (bool)(false));
-            __builder.AddComponentParameter(11, "RenderizarContainer", (bool)(false));
-            __builder.AddComponentParameter(12, "OnDismiss", (EventCallback)(EventCallback.Factory.Create(this, () => Dismiss(message.Id))));
-            __builder.SetKey((object?)(message.Id));
+            __builder.AddComponentParameter(6, "Titulo", message.Title);
+            __builder.AddComponentParameter(7, "Mensagem", message.Message);
+            __builder.AddComponentParameter(8, "Tipo", message.Type);
+            __builder.AddComponentParameter(9, "MostrarBotaoFechar", message.Dismissible);
+            __builder.AddComponentParameter(10, "Autohide", false);
+            __builder.AddComponentParameter(11, "RenderizarContainer", false);
+            __builder.AddComponentParameter(12, "OnDismiss", EventCallback.Factory.Create(this, () => Dismiss(message.Id)));
+            __builder.SetKey(message.Id);
             __builder.CloseComponent();
         }
         __builder.CloseElement();
