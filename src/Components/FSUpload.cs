@@ -462,7 +462,7 @@ public class FSUpload : FSComponentBase, IAsyncDisposable
 
             var original = Arquivos.ToList();
             var selected = _pendingFiles;
-            var successful = new List<IBrowserFile>();
+            var rejected = new List<IBrowserFile>();
             _progress = new(0, selected.Sum(file => file.Size), 0, selected.Count, FSUploadPhase.Reading);
             await PublishProgressAsync(true);
 
@@ -471,7 +471,7 @@ public class FSUpload : FSComponentBase, IAsyncDisposable
                 var extension = Path.GetExtension(file.Name);
                 if (!ExtensoesPermitidas.Select(NormalizeExtension).Contains(extension, StringComparer.OrdinalIgnoreCase))
                 {
-                    successful.Add(file);
+                    rejected.Add(file);
                     _errors.Add(Localizer.Get("upload.extension_denied", "Extensao nao permitida") + ": " + file.Name);
                     continue;
                 }
@@ -502,13 +502,13 @@ public class FSUpload : FSComponentBase, IAsyncDisposable
                 }
                 catch (Exception ex) when (ex is IOException or InvalidDataException or InvalidOperationException or ArgumentException)
                 {
-                    successful.Add(file);
+                    rejected.Add(file);
                     _errors.Add(Localizer.Get("upload.rejected", "Arquivo rejeitado") + ": " + file.Name);
                 }
             }
 
             if (stateVersion != _stateVersion) return;
-            _pendingFiles = successful;
+            _pendingFiles = rejected;
             Arquivos = original;
             await NotifyFilesAsync();
             _progress = _progress with { Phase = _errors.Count == 0 ? FSUploadPhase.Completed : FSUploadPhase.Failed, HasErrors = _errors.Count > 0 };
