@@ -494,8 +494,7 @@ public class FSUpload : FSComponentBase, IAsyncDisposable
                     _progress = _progress with { Phase = FSUploadPhase.Saving };
                     await PublishProgressAsync(true);
                     buffer.Position = 0;
-                    var snapshot = original;
-                    snapshot.Add(await scope.Storage.SaveAsync(file.Name, file.ContentType, buffer));
+                    original.Add(await scope.Storage.SaveAsync(file.Name, file.ContentType, buffer));
                     if (stateVersion != _stateVersion) return;
                     _progress = _progress with { FilesCompleted = _progress.FilesCompleted + 1 };
                     await PublishProgressAsync(true);
@@ -513,8 +512,7 @@ public class FSUpload : FSComponentBase, IAsyncDisposable
             await NotifyFilesAsync();
             _progress = _progress with { Phase = _errors.Count == 0 ? FSUploadPhase.Completed : FSUploadPhase.Failed, HasErrors = _errors.Count > 0 };
             await PublishProgressAsync(true);
-            var files = Array.AsReadOnly(Arquivos.ToArray());
-            await OnClientUploadComplete.InvokeAsync(files);
+            await OnClientUploadComplete.InvokeAsync(Array.AsReadOnly(Arquivos.ToArray()));
         }
         catch (Exception ex) when (IsStorageFailure(ex))
         {
