@@ -85,8 +85,7 @@ public partial class FSKanban : FSComponentBase
     {
         try
         {
-            var cards = MIVEMEX.Core.Kanban.FSKanbanState.Move(ResolvedCards, ResolvedColumns, cardId, columnId, index, out var move);
-            _stateCards = cards;
+            _stateCards = MIVEMEX.Core.Kanban.FSKanbanState.Move(ResolvedCards, ResolvedColumns, cardId, columnId, index, out var move);
             EstadoJson = MIVEMEX.Core.Kanban.FSKanbanState.Serialize(_stateCards, ResolvedColumns);
             _appliedState = EstadoJson;
             EstadoPostadoValido = true;
