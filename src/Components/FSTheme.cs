@@ -64,9 +64,7 @@ public class FSTheme : FSComponentBase
             // Regras não sobrescritas pelo Bootstrap usam tokens FS como fallback confiável.
             var components = AplicarComponentesFS ? $"{scope} .fs-kanban__column,{scope} .fs-wizard,{scope} .fs-signature-pad__surface,{scope} .fs-qrcode__image-wrap{{border-color:var(--fs-border);border-radius:var(--fs-radius);background:var(--fs-surface)}}{scope} .fs-kanban__card{{border-color:var(--fs-border);border-radius:var(--fs-radius);box-shadow:var(--fs-shadow)}}{scope} .fs-wizard__progress span{{background:var(--fs-primary)}}{scope} .fs-wizard__step.is-active{{color:var(--fs-primary);box-shadow:inset 0 -3px 0 var(--fs-primary)}}{scope} .fs-timeline__list:before{{background:var(--fs-border)}}" : string.Empty;
             var fields = AplicarBootstrap ? $"{scope} .form-control,{scope} .form-select{{--bs-border-radius:var(--fs-radius);border-color:var(--fs-border);background-color:var(--fs-surface);color:var(--fs-text)}}{scope} .btn{{--bs-btn-border-radius:var(--fs-radius)}}" : string.Empty;
-            var paletteCss = PaletteCss(scope);
-            var densityCss = DensityCss(scope);
-            return variables + bootstrap + components + fields + paletteCss + densityCss + FSCssSecurity.StyleSheet(CssExtra, scope);
+            return variables + bootstrap + components + fields + PaletteCss(scope) + DensityCss(scope) + FSCssSecurity.StyleSheet(CssExtra, scope);
         }
     }
 
