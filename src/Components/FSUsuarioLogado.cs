@@ -163,8 +163,7 @@ public class FSUsuarioLogado : FSComponentBase
     protected override async Task OnInitializedAsync()
     {
         // O componente confia no middleware ASP.NET Core: NameIdentifier/Name/Email/Provider vem das claims criadas no callback OAuth.
-        var state = await AuthenticationStateProvider.GetAuthenticationStateAsync();
-        var user = state.User;
+        var user = (await AuthenticationStateProvider.GetAuthenticationStateAsync()).User;
         _authenticated = user.Identity?.IsAuthenticated == true;
         _name = user.Identity?.Name ?? user.FindFirst("name")?.Value;
         _email = user.FindFirst(System.Security.Claims.ClaimTypes.Email)?.Value ?? user.FindFirst("email")?.Value;
