@@ -287,8 +287,8 @@ public partial class FSChart : FSComponentBase
     {
         var values = new List<decimal>();
         foreach (var value in ParseList(source))
-            if (decimal.TryParse(value, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var invariant) || decimal.TryParse(value, NumberStyles.Any, Localizer.Culture, out invariant))
-                values.Add(invariant);
+            if (decimal.TryParse(value, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var parsed) || decimal.TryParse(value, NumberStyles.Any, Localizer.Culture, out parsed))
+                values.Add(parsed);
         return values;
     }
 
