@@ -462,7 +462,7 @@ public class FSUpload : FSComponentBase, IAsyncDisposable
 
             var original = Arquivos.ToList();
             var selected = _pendingFiles;
-            var successful = new List<IBrowserFile>();
+            var rejected = new List<IBrowserFile>();
             _progress = new(0, selected.Sum(file => file.Size), 0, selected.Count, FSUploadPhase.Reading);
             await PublishProgressAsync(true);
 
@@ -471,7 +471,7 @@ public class FSUpload : FSComponentBase, IAsyncDisposable
                 var extension = Path.GetExtension(file.Name);
                 if (!ExtensoesPermitidas.Select(NormalizeExtension).Contains(extension, StringComparer.OrdinalIgnoreCase))
                 {
-                    successful.Add(file);
+                    rejected.Add(file);
                     _errors.Add(Localizer.Get("upload.extension_denied", "Extensao nao permitida") + ": " + file.Name);
                     continue;
                 }
@@ -494,27 +494,25 @@ public class FSUpload : FSComponentBase, IAsyncDisposable
                     _progress = _progress with { Phase = FSUploadPhase.Saving };
                     await PublishProgressAsync(true);
                     buffer.Position = 0;
-                    var snapshot = original;
-                    snapshot.Add(await scope.Storage.SaveAsync(file.Name, file.ContentType, buffer));
+                    original.Add(await scope.Storage.SaveAsync(file.Name, file.ContentType, buffer));
                     if (stateVersion != _stateVersion) return;
                     _progress = _progress with { FilesCompleted = _progress.FilesCompleted + 1 };
                     await PublishProgressAsync(true);
                 }
                 catch (Exception ex) when (ex is IOException or InvalidDataException or InvalidOperationException or ArgumentException)
                 {
-                    successful.Add(file);
+                    rejected.Add(file);
                     _errors.Add(Localizer.Get("upload.rejected", "Arquivo rejeitado") + ": " + file.Name);
                 }
             }
 
             if (stateVersion != _stateVersion) return;
-            _pendingFiles = successful;
+            _pendingFiles = rejected;
             Arquivos = original;
             await NotifyFilesAsync();
             _progress = _progress with { Phase = _errors.Count == 0 ? FSUploadPhase.Completed : FSUploadPhase.Failed, HasErrors = _errors.Count > 0 };
             await PublishProgressAsync(true);
-            var files = Array.AsReadOnly(Arquivos.ToArray());
-            await OnClientUploadComplete.InvokeAsync(files);
+            await OnClientUploadComplete.InvokeAsync(Array.AsReadOnly(Arquivos.ToArray()));
         }
         catch (Exception ex) when (IsStorageFailure(ex))
         {
