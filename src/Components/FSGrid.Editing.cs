@@ -17,7 +17,7 @@ public partial class FSGrid<TItem> : FSComponentBase, IDisposable
 
     private IReadOnlyList<string> _columnOrder = Array.Empty<string>();
 
-    // v1.9.0: detalhe expansivel integrado a qualquer FSGrid, sem pagina ou subgrid externa.
+    // Detalhe expansivel integrado a qualquer FSGrid, sem pagina ou subgrid externa.
     [Parameter]
     public IReadOnlyList<FSGridColumn<FSGridDetailRow>> DetailItems { get; set; } = [];
 
@@ -162,7 +162,7 @@ public partial class FSGrid<TItem> : FSComponentBase, IDisposable
     private string LocalizedText(string key, string fallback)
         => Services.GetService<IFSLocalizer>()?.Get(key, fallback) ?? fallback;
 
-    // v1.9.35: datas de banco sempre alimentam <input type="date"|datetime-local>.
+    // Datas de banco sempre alimentam <input type="date"|datetime-local>.
     // DateOnly e normalizada separadamente para evitar InvalidCastException no modal.
     private string EditorDateValue(FSGridColumn<TItem> column, bool includeTime)
     {
@@ -208,7 +208,7 @@ public partial class FSGrid<TItem> : FSComponentBase, IDisposable
             _inlineDirtyItems[KeySelector!(item)] = item;
     }
 
-    // v1.9.0: elementos de terceiros (Html/TextMask) podem não delegar
+    // Elementos de terceiros (Html/TextMask) podem não delegar
     // onchange para um único evento. Esta sinalizacao nao converte o valor do JS:
     // apenas habilita o SaveItem apos qualquer interacao.
     private void MarkInlineTemplateDirty(FSGridColumn<TItem> column, TItem item)
@@ -238,7 +238,7 @@ public partial class FSGrid<TItem> : FSComponentBase, IDisposable
     private bool ApplyColumnValue(FSGridColumn<TItem> column, TItem item, object? raw)
     {
         if (column.SetValue is null || column.ReadOnly) return false;
-        // v1.9.35.3: layouts numericos visuais como tel-number nao alteram o tipo
+        // Layouts numericos visuais como tel-number nao alteram o tipo
         // canonico do campo. O valor e parseado pelo tipo da coluna, nao pelo HTML.
         object? normalized = column.FieldType switch
         {
