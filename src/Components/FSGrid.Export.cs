@@ -33,7 +33,7 @@ public partial class FSGrid<TItem>
             var columns = VisibleColumns.ToArray();
             var localizer = Services.GetService<MIVEMEX.Core.Localization.IFSLocalizer>();
             var rows = await FSGridExportSource.CollectAsync(
-                Itens, _result.Items, Provider, (ExportProvider as IFSGridExportProvider<TItem>) ?? Provider as IFSGridExportProvider<TItem>,
+                Itens, _result.Items, Provider, ExportProvider ?? Provider as IFSGridExportProvider<TItem>,
                 request, Colunas, KeySelector, LimiteRegistrosExportacao, TamanhoLoteExportacao, Culture, token);
             var normalized = format.ToUpperInvariant();
             byte[] bytes;

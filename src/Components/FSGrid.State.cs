@@ -88,8 +88,7 @@ public partial class FSGrid<TItem> : FSComponentBase, IDisposable {
     string RecordLabel(TItem item) {
         var accessible = NomeAcessivelRegistro?.Invoke(item);
         if (accessible is null) {
-            var service = Services.GetService(typeof(IFSLocalizer)) as IFSLocalizer;
-            accessible = FSGridExportText.Clean(CardMainColumn?.FormatDisplayValue(item, service, Culture) ?? string.Empty);
+            accessible = FSGridExportText.Clean(CardMainColumn?.FormatDisplayValue(item, Services.GetService<IFSLocalizer>(), Culture) ?? string.Empty);
         }
         var identity = KeySelector(item);
         return !string.IsNullOrWhiteSpace(accessible) && accessible != identity
