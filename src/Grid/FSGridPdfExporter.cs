@@ -67,9 +67,8 @@ namespace MIVEMEX.Core.Grid
             }
             objects[0] = Latin1("<< /Type /Catalog /Pages 2 0 R >>");
             objects[1] = Latin1($"<< /Type /Pages /Kids [{string.Join(' ', kids.Select(reference => $"{reference} 0 R"))}] /Count {kids.Count} >>");
-            byte[] header5 = Latin1("%PDF-1.4\n%âãÏÓ\n");
             using var pdf = new MemoryStream();
-            Write(pdf, header5);
+            Write(pdf, Latin1("%PDF-1.4\n%âãÏÓ\n"));
             var offsets = new List<long> { 0 };
             for (int index = 0; index < objects.Count; index++)
             {

@@ -74,9 +74,7 @@ internal static class FSGridRedisCache
             if (database is null) return;
 
             var generation = await GetGenerationAsync(database, scopeHash);
-            var key = BuildDataKey(scopeHash, generation, entryIdentity);
-            var payload = Serialize(result);
-            await database.StringSetAsync(key, payload, CacheDuration(configuration), when: When.Always);
+            await database.StringSetAsync(BuildDataKey(scopeHash, generation, entryIdentity), Serialize(result), CacheDuration(configuration), when: When.Always);
         }
         catch
         {
