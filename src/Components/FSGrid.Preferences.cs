@@ -333,8 +333,8 @@ public partial class FSGrid<TItem> : FSComponentBase, IDisposable
                 return;
             }
 
-            var operation = await ExecuteCrudAsync(new FSGridOperation<TItem>(_editingNew ? "insert" : "update", _editingItem, _editingNew ? null : KeySelector!(_editingItem)));
-            if (operation.Success)
+            var operationResult = await ExecuteCrudAsync(new FSGridOperation<TItem>(_editingNew ? "insert" : "update", _editingItem, _editingNew ? null : KeySelector!(_editingItem)));
+            if (operationResult.Success)
             {
                 await RefreshCommittedAsync();
                 _editorOpen = false;

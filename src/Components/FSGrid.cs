@@ -86,11 +86,11 @@ public partial class FSGrid<TItem> : FSComponentBase, IDisposable
         }
         else if (!modal && column.FieldType == FSGridFieldType.CheckList)
         {
-            foreach (var (code, class_) in column.CheckListBadgeKeys(column.FormatValue(item, Culture)))
+            foreach (var (code, badgeClass) in column.CheckListBadgeKeys(column.FormatValue(item, Culture)))
             {
                 builder.OpenComponent<MIVEMEX.Core.Components.FSModeBadge>(0);
                 builder.AddAttribute(1, nameof(MIVEMEX.Core.Components.FSModeBadge.Code), code);
-                builder.AddAttribute(2, nameof(MIVEMEX.Core.Components.FSModeBadge.BadgeClass), class_);
+                builder.AddAttribute(2, nameof(MIVEMEX.Core.Components.FSModeBadge.BadgeClass), badgeClass);
                 builder.CloseComponent();
                 builder.AddContent(0, " ");
             }
