@@ -17,12 +17,12 @@ public static class FSGridBatchProcessor
       query=query with{SortColumn=order[0],SortDirection=order.Length==2&&order[1].Equals("desc",StringComparison.OrdinalIgnoreCase)?FSGridSortDirection.Descending:FSGridSortDirection.Ascending};
     }
     IReadOnlyList<TItem> full = FSGridQueryProcessor.Apply<TItem>(authorizedSource, query, columns, culture).Items;
-    FSGridColumn<TItem>? column2 = columns.FirstOrDefault(column=>column.Name==query.SortColumn);
-    var sourceItems = (column2 is null
+    FSGridColumn<TItem>? sortColumn = columns.FirstOrDefault(column=>column.Name==query.SortColumn);
+    var sourceItems = (sortColumn is null
       ? full.OrderBy(keySelector, StringComparer.Ordinal)
       : query.SortDirection == FSGridSortDirection.Descending
-        ? full.OrderByDescending(column2.Value, FSGridQueryProcessor.ValueComparer).ThenBy(keySelector, StringComparer.Ordinal)
-        : full.OrderBy(column2.Value, FSGridQueryProcessor.ValueComparer).ThenBy(keySelector, StringComparer.Ordinal)
+        ? full.OrderByDescending(sortColumn.Value, FSGridQueryProcessor.ValueComparer).ThenBy(keySelector, StringComparer.Ordinal)
+        : full.OrderBy(sortColumn.Value, FSGridQueryProcessor.ValueComparer).ThenBy(keySelector, StringComparer.Ordinal)
     ).ToArray();
     if(sourceItems.Select(keySelector).Distinct(StringComparer.Ordinal).Count()!=sourceItems.Length){throw new InvalidDataException("Duplicate source key");}
     string scope = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new { query, request.CursorField, request.OrderBy }))));offset=Math.Max(0, request.Offset);sent=request.Cursor is null?null:JsonSerializer.Deserialize<CursorToken>(Encoding.UTF8.GetString(Convert.FromBase64String(request.Cursor)))??throw new InvalidDataException();if(sent is not null){if(sent.Scope!=scope){throw new InvalidDataException("Cursor query changed");}int found = Array.FindIndex(sourceItems, item=>keySelector(item)==sent!.Key); if(found < 0){throw new InvalidDataException("Cursor record disappeared");}offset=found+1;}

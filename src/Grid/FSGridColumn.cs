@@ -87,10 +87,10 @@ public sealed class FSGridColumn<TItem>
     public string OptionText(string? value, IFSLocalizer? localizer)
     {
         if(string.IsNullOrWhiteSpace(value)){return value!;}
-        string d=ResolvedOptions.FirstOrDefault(option=>option.Value.Equals(value,StringComparison.OrdinalIgnoreCase))?.Text??value;
-        if(!TranslateOptions||localizer is null){return d;}
-        string key=OptionResourceKeys?.GetValueOrDefault(value)??d;if(string.IsNullOrWhiteSpace(key)){return d;}
-        string resolved=localizer.Get(key,d);
+        string text=ResolvedOptions.FirstOrDefault(option=>option.Value.Equals(value,StringComparison.OrdinalIgnoreCase))?.Text??value;
+        if(!TranslateOptions||localizer is null){return text;}
+        string key=OptionResourceKeys?.GetValueOrDefault(value)??text;if(string.IsNullOrWhiteSpace(key)){return text;}
+        string resolved=localizer.Get(key,text);
         return string.IsNullOrWhiteSpace(OptionResourceClass)?resolved:localizer.Get(OptionResourceClass.Trim()+"."+key,resolved);
     }
     public string FormatDisplayValue(TItem item, IFSLocalizer? localizer = null, IFormatProvider? provider=null)
