@@ -408,6 +408,4 @@ public partial class FSGrid<TItem> : FSComponentBase, IDisposable
         public bool Running { get; set; }
         public bool Failed { get; set; }
     }
-
-    private sealed partial record GridRow;
 }
